@@ -16,6 +16,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices.ComTypes;
 using System.Data.SqlClient;
 using System.Data.SqlTypes;
+using 쁳;
 
 namespace SqlServerHelpers
 {
@@ -23,7 +24,7 @@ namespace SqlServerHelpers
     /// Word sink that drives one extraction per ExtractFragment call; both buffers stay pinned
     /// until Dispose so the word breaker can read them by address.
     /// </summary>
-    internal class xThinkHighlightParser : IDisposable, IWordSink
+    internal class xThinkHighlightParser : IDisposable, IWordSink, 쁋
     {
         /// <summary>
         /// Characters per buffer, and also the length at which emptyBuffer treats the active buffer
@@ -31,9 +32,9 @@ namespace SqlServerHelpers
         /// </summary>
         private const int BufferSize = 8192;
 
-        public xThinkHighlightParser(xThinkHighlightDocument doc, xThinkHighlightWordBreaker wordBreaker)
+        public xThinkHighlightParser(HighlightContext doc, IWordBreaker wordBreaker)
         {
-            _wordSink = doc.ParserDocument();
+            _wordSink = doc.TermGroups();
             _wordBreaker = wordBreaker;
             _strBuffer1 = new char[BufferSize];
             _strBuffer2 = new char[BufferSize];
@@ -68,7 +69,7 @@ namespace SqlServerHelpers
             }
         }
 
-        public xIFragmentWordSink WordSink
+        public TermGroupSet WordSink
         {
             get { return _wordSink; }
         }
@@ -182,7 +183,7 @@ namespace SqlServerHelpers
                 buffer.m_ulLength += (uint)readCharCount;
             }
 
-            // Collapses each run of whitespace, as judged by xThinkHighlightUtil.IsSpace, into a
+            // Collapses each run of whitespace, as judged by TextHelper.IsWhiteSpace, into a
             // single ' ' in place, starting at the consumed point. _isSpacePrevouslyEliminated
             // carries the state across refills, so a run split between two reads still leaves only
             // one space.
@@ -193,7 +194,7 @@ namespace SqlServerHelpers
 
                 for (uint indexInputBuffer = indexEliminatedString; indexInputBuffer < buffer.m_ulLength; indexInputBuffer++)
                 {
-                    if (xThinkHighlightUtil.IsSpace(_strBuffer1[indexInputBuffer]))
+                    if (TextHelper.IsWhiteSpace(_strBuffer1[indexInputBuffer]))
                     {
                         if (!eliminatedOneSpace)
                         {
@@ -227,6 +228,10 @@ namespace SqlServerHelpers
             return PutWordResult.PUTWORD_ACTION_CONTINUE;
         }
 
+        TermGroupSet 쁋.쁳() => WordSink;
+
+        string 쁋.쁳(int position, int length, bool encode) => GetStringFromParsedBuffer(position, length, encode);
+
         public string GetStringFromParsedBuffer(int position, int length)
         {
             return GetStringFromParsedBuffer(position, length, false);
@@ -235,7 +240,7 @@ namespace SqlServerHelpers
         /// <summary>
         /// Positions are absolute. The text may start in the previous buffer (_strBuffer2) and
         /// continue into the current one; nothing older than the previous buffer can be retrieved.
-        /// With removeMorpheme the result also passes through xThinkHighlightUtil.RemoveMorpheme.
+        /// With removeMorpheme the result also passes through TextHelper.HtmlEncode.
         /// </summary>
         public string GetStringFromParsedBuffer(int position, int length, bool removeMorpheme)
         {
@@ -264,7 +269,7 @@ namespace SqlServerHelpers
 
             if (removeMorpheme)
             {
-                return xThinkHighlightUtil.RemoveMorpheme(sb.ToString());
+                return TextHelper.HtmlEncode(sb.ToString());
             }
             else
             {
@@ -340,7 +345,7 @@ namespace SqlServerHelpers
         private char[] _strBuffer2;
         private readonly GCHandle[] _gchBuffers;
         private readonly IWordBreaker _wordBreaker;
-        private readonly xIFragmentWordSink _wordSink;
+        private readonly TermGroupSet _wordSink;
         
         private xIFragmentSummarizationStrategy _summarizer;
         /// <summary>
@@ -409,7 +414,7 @@ namespace SqlServerHelpers
                     {
                         // While the sink is inside a match, plain text is held back so the whole
                         // match can be wrapped at once.
-                        if (!_parser.WordSink.IsInSegment)
+                        if (!_parser.WordSink.IsMatching())
                         {
                             _builder.Append(_parser.GetStringFromParsedBuffer(_lastPositionPrinted, position - _lastPositionPrinted, true));
                             _lastPositionPrinted = position;
@@ -420,11 +425,11 @@ namespace SqlServerHelpers
             // A non-null segment means a match ended here. Text between the last print and the
             // match start is flushed first, and the class suffix is the term's highlight level, as
             // in g2.
-            var segment = _parser.WordSink.GetSegment(word, position, length, isAltWord);
+            var segment = _parser.WordSink.Match(word, position, length, isAltWord);
             if (segment != null)
             {
-                _builder.Append(_parser.GetStringFromParsedBuffer(_lastPositionPrinted, segment.Position - _lastPositionPrinted, true)).Append("<em class=\"g" + segment.Term.HighlightLevel.ToString() + "\">").Append(_parser.GetStringFromParsedBuffer(segment.Position, segment.Length, true)).Append("</em>");
-                _lastPositionPrinted = segment.Position + segment.Length;
+                _builder.Append(_parser.GetStringFromParsedBuffer(_lastPositionPrinted, segment.Start() - _lastPositionPrinted, true)).Append("<em class=\"g" + segment.Group().Id().ToString() + "\">").Append(_parser.GetStringFromParsedBuffer(segment.Start(), segment.Length(), true)).Append("</em>");
+                _lastPositionPrinted = segment.Start() + segment.Length();
             }
 
             return true;
@@ -486,7 +491,7 @@ namespace SqlServerHelpers
             _parser = parser;
             _wordSink = parser.WordSink;
             _length = length;
-            _fragmentLength = _wordSink.FragmentLength;
+            _fragmentLength = _length;
             _fifo = new FragmentFifo(_length);
         }
 
@@ -536,8 +541,8 @@ namespace SqlServerHelpers
             }
 
             // A match is attached to the node of the term's first word, which AddToTail finds by
-            // walking back Term.WordCount - 1 nodes.
-            var result = _wordSink.GetSegment(word, position, length, isAltWord);
+            // walking back Term.OccurrenceCount() - 1 nodes.
+            var result = _wordSink.Match(word, position, length, isAltWord);
             if (result != null)
             {
                 var segment = new SegmentNode(result, _wordCount, _lastSentenceStarted);
@@ -599,7 +604,7 @@ namespace SqlServerHelpers
             foreach (var segment in _bestFragment.Segments)
             {
                 builder.Append(_fragmentString.GetStringFromBuffer(position, segment.ActiveBeginningPosition - position));
-                builder.Append("<em class=\"g").Append(segment.Term.HighlightLevel).Append("\">");
+                builder.Append("<em class=\"g").Append(segment.Term.Id()).Append("\">");
                 builder.Append(_fragmentString.GetStringFromBuffer(segment.ActiveBeginningPosition, segment.ActiveLength)).Append("</em>");
                 position = segment.ActiveBeginningPosition + segment.ActiveLength;
             }
@@ -678,7 +683,7 @@ namespace SqlServerHelpers
         }
 
         private xThinkHighlightParser _parser;
-        private xIFragmentWordSink _wordSink;
+        private TermGroupSet _wordSink;
         private int _length;
         private int _fragmentLength;
         /// <summary>
@@ -710,19 +715,19 @@ namespace SqlServerHelpers
         {
             private readonly int _activeBeginningPosition;
             private readonly int _activeLength;
-            private readonly xThinkHighlightTerm _term;
+            private readonly TermGroup _term;
             private readonly bool _isAltWord;
             private readonly int _wordIndex;
             private readonly int _score;
 
-            public SegmentNode(xThinkHighlightSegment segment, int wordCount, int sentenceStart)
+            public SegmentNode(GroupMatch segment, int wordCount, int sentenceStart)
             {
-                _activeBeginningPosition = segment.Position;
-                _activeLength = segment.Length;
-                _term = segment.Term;
-                _isAltWord = segment.IsAltWord;
+                _activeBeginningPosition = segment.Start();
+                _activeLength = segment.Length();
+                _term = segment.Group();
+                _isAltWord = !segment.Unmarked();
                 // A two-word term completed at word 7 starts at word 6.
-                _wordIndex = wordCount - segment.Term.WordCount + 1;
+                _wordIndex = wordCount - segment.Group().OccurrenceCount() + 1;
                 _score = -WordIndex - sentenceStart;
             }
 
@@ -736,7 +741,7 @@ namespace SqlServerHelpers
                 get { return _activeLength; }
             }
 
-            public xThinkHighlightTerm Term
+            public TermGroup Term
             {
                 get { return _term; }
             }
@@ -814,13 +819,13 @@ namespace SqlServerHelpers
             }
 
             /// <summary>
-            /// Walks back Term.WordCount - 1 nodes from the tail so that a multi-word match lands
+            /// Walks back Term.OccurrenceCount() - 1 nodes from the tail so that a multi-word match lands
             /// on its first word's node.
             /// </summary>
             public void AddToTail(SegmentNode segment)
             {
                 var node = Nodes.Last;
-                for (var wordCount = segment.Term.WordCount; wordCount > 1; wordCount--)
+                for (var wordCount = segment.Term.OccurrenceCount(); wordCount > 1; wordCount--)
                     node = node.Previous;
                 node.Value.SegmentNode = segment;
                 _segmentCount++;
@@ -912,7 +917,7 @@ namespace SqlServerHelpers
                 foreach (var segment in segments)
                 {
                     // Level 3, for example, sets bit value 8.
-                    _termMask |= (int)Math.Pow(2d, segment.Term.HighlightLevel);
+                    _termMask |= (int)Math.Pow(2d, segment.Term.Id());
                 }
                 _isSentenceEnd = isSentenceEnd;
                 _gapCount = gapCount;

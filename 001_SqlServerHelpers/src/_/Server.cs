@@ -1,0 +1,215 @@
+/*
+ * What the highlighter reads from the hosting SQL Server: its version, the IFilter registered for
+ * each document type, the word breaker registered for each language, and search property lists.
+ * Everything goes through the in-process context connection, so it runs only inside SQL Server.
+ */
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.Globalization;
+using Microsoft.Win32;
+
+namespace 쁳
+{
+  /// <summary>
+  /// SQL Server system_type_id values.
+  /// </summary>
+  internal enum 쀌 : byte
+  {
+    쁀 = 34, // image
+    쁨 = 35, // text
+    삀 = 36, // uniqueidentifier
+    쀝 = 48, // tinyint
+    쁃 = 52, // smallint
+    쁉 = 56, // int
+    쁾 = 98, // sql_variant
+    쁳 = 99, // ntext
+    쁞 = 106, // decimal
+    쀩 = 108, // numeric
+    쁩 = 127, // bigint
+    쀆 = 165, // varbinary
+    쀚 = 167, // varchar
+    쁫 = 173, // binary
+    쀥 = 175, // char
+    쀷 = 189, // timestamp
+    쁪 = 231, // nvarchar
+    쁥 = 239, // nchar
+    쀸 = 241 // xml
+  }
+
+  /// <summary>
+  /// expansion_type of sys.dm_fts_parser.
+  /// </summary>
+  internal enum 쀙
+  {
+    None = 0,
+    Inflectional = 2,
+    Thesaurus = 4
+  }
+
+  /// <summary>
+  /// A search property list: the name of each registered property by property set and id.
+  /// </summary>
+  internal class 쁱
+  {
+    private readonly Dictionary<(Guid, int), string> names = new();
+
+    public void Add(Guid propertySet, int propertyId, string name) => this.names[(propertySet, propertyId)] = name;
+
+    public string Name(Guid propertySet, int propertyId) => this.names.TryGetValue((propertySet, propertyId), out string name) ? name : null;
+  }
+
+  internal static class 삀
+  {
+    private static readonly object sync = new();
+    private static int majorVersion = -1;
+    private static Dictionary<string, ComClassInfo> filters;
+    private static Dictionary<int, ComClassInfo> wordBreakers;
+
+    public static SqlConnection br() => new("context connection=true");
+
+    /// <summary>
+    /// Loads the server's major version once.
+    /// </summary>
+    public static void 쁳()
+    {
+      lock (sync)
+      {
+        if (majorVersion != -1)
+        {
+          return;
+        }
+
+        using (SqlConnection connection = br())
+        using (SqlCommand command = new("SELECT CAST(SERVERPROPERTY('ProductVersion') AS nvarchar(128))", connection))
+        {
+          connection.Open();
+          majorVersion = int.Parse(((string)command.ExecuteScalar()).Split('.')[0], CultureInfo.InvariantCulture);
+        }
+      }
+    }
+
+    /// <summary>
+    /// FileTables came with SQL Server 2012 (version 11).
+    /// </summary>
+    public static bool 쀍() => majorVersion >= 11;
+
+    /// <summary>
+    /// Search property lists came with SQL Server 2012 (version 11).
+    /// </summary>
+    public static bool 쁱() => majorVersion >= 11;
+
+    /// <summary>
+    /// Loads once the filters of sys.fulltext_document_types and the word breakers registered
+    /// under the instance's MSSearch registry key.
+    /// </summary>
+    public static void 쁨()
+    {
+      lock (sync)
+      {
+        if (filters != null)
+        {
+          return;
+        }
+
+        Dictionary<string, ComClassInfo> documentTypes = new(StringComparer.OrdinalIgnoreCase);
+        string instanceName;
+
+        using (SqlConnection connection = br())
+        using (SqlCommand command = new("SELECT document_type, class_id, path FROM sys.fulltext_document_types;SELECT CAST(SERVERPROPERTY('InstanceName') AS nvarchar(128))", connection))
+        {
+          connection.Open();
+          using (SqlDataReader reader = command.ExecuteReader())
+          {
+            while (reader.Read())
+            {
+              documentTypes[reader.GetString(0).TrimStart('.')] = new(reader.GetGuid(1), reader.GetString(2));
+            }
+
+            reader.NextResult();
+            instanceName = reader.Read() && !reader.IsDBNull(0) ? reader.GetString(0) : "MSSQLSERVER";
+          }
+        }
+
+        wordBreakers = LoadWordBreakers(instanceName);
+        filters = documentTypes;
+      }
+    }
+
+    private static Dictionary<int, ComClassInfo> LoadWordBreakers(string instanceName)
+    {
+      Dictionary<int, ComClassInfo> result = new();
+
+      using (RegistryKey names = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server\Instance Names\SQL"))
+      {
+        if (names?.GetValue(instanceName) is not string instanceId)
+        {
+          return result;
+        }
+
+        using (RegistryKey search = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server\" + instanceId + @"\MSSearch"))
+        using (RegistryKey languages = search?.OpenSubKey("Language"))
+        {
+          foreach (string language in languages?.GetSubKeyNames() ?? new string[0])
+          {
+            using (RegistryKey key = languages.OpenSubKey(language))
+            {
+              if (key.GetValue("Locale") is int lcid && key.GetValue("WBreakerClass") is string classId)
+              {
+                using (RegistryKey classKey = search.OpenSubKey(@"CLSID\" + classId))
+                {
+                  if (classKey?.GetValue(null) is string path)
+                  {
+                    result[lcid] = new(new Guid(classId), path);
+                  }
+                }
+              }
+            }
+          }
+        }
+      }
+
+      return result;
+    }
+
+    /// <summary>
+    /// The IFilter for a file extension given without its leading dot.
+    /// </summary>
+    public static bool 쁳(string extension, out ComClassInfo info) => filters.TryGetValue(extension, out info);
+
+    /// <summary>
+    /// The word breaker for a language.
+    /// </summary>
+    public static bool 쁳(int lcid, out ComClassInfo info) => wordBreakers.TryGetValue(lcid, out info);
+
+    /// <summary>
+    /// The registered properties of a search property list; false for -1 or an unknown list.
+    /// </summary>
+    public static bool 쁳(int propertyListId, out 쁱 propertyList)
+    {
+      propertyList = null;
+      if (propertyListId == -1)
+      {
+        return false;
+      }
+
+      using (SqlConnection connection = br())
+      using (SqlCommand command = new("SELECT property_set_guid, property_int_id, property_name FROM sys.registered_search_properties WHERE property_list_id = @property_list_id", connection))
+      {
+        command.Parameters.Add("@property_list_id", SqlDbType.Int).Value = propertyListId;
+        connection.Open();
+        using (SqlDataReader reader = command.ExecuteReader())
+        {
+          while (reader.Read())
+          {
+            propertyList ??= new();
+            propertyList.Add(reader.GetGuid(0), reader.GetInt32(1), reader.GetString(2));
+          }
+        }
+      }
+
+      return propertyList != null;
+    }
+  }
+}
