@@ -1,4 +1,5 @@
 using System;
+using GarneLix.ThinkHighlight.Manager.Properties;
 
 namespace GarneLix.ThinkHighlight.Manager
 {
@@ -35,10 +36,14 @@ namespace GarneLix.ThinkHighlight.Manager
         /// </summary>
         public const string URL_HELP = URL_BASE + @"help/" + URL_REF;
 
-        public const string URL_API = @"https://api.garnelix.com/";
+        /// <summary>
+        /// Read from the UrlApi application setting in app.config, so a run can point it at another
+        /// address.
+        /// </summary>
+        public static string URL_API => Settings.Default.UrlApi;
 
-        public const string URL_ACTIVATION = URL_API + @"license/activation";
-        public const string URL_UPDATES = URL_API + @"version/latest";
+        public static string URL_ACTIVATION => URL_API + @"license/activation";
+        public static string URL_UPDATES => URL_API + @"version/latest";
 
         #endregion
 

@@ -484,7 +484,7 @@ namespace GarneLix.ThinkHighlight.Manager
 					wc.Headers.Add(System.Net.HttpRequestHeader.UserAgent, Core.USER_AGENT);
 					// UploadString blocks the UI thread until the service answers or the call
 					// throws. Any exception is shown to the user and ends the attempt.
-					response = wc.UploadString("https://api.vendor.example/license/activation", Utilities.ToNameValueString(nvCollection));
+					response = wc.UploadString(Core.URL_ACTIVATION, Utilities.ToNameValueString(nvCollection));
 				}
 			}
 			catch (Exception exception)

@@ -31,6 +31,7 @@ public FormMain()
 	// Every UI change on connect and disconnect runs from this handler, including those triggered
 	// by FormConnect and Close.
 	_cn.StateChange += new StateChangeEventHandler(sqlConnection_StateChange);
+	_cn.InfoMessage += new SqlInfoMessageEventHandler(sqlConnection_InfoMessage);
 }
 
 private void FormMain_Load(object sender, EventArgs e)
@@ -605,7 +606,7 @@ private void toolStripMenuCheckUpdates_Click(object sender, EventArgs e)
 				// The request body is form-urlencoded, as the Content-Type header declares. The
 				// reply is parsed the same way, and its "version" value is compared as a Version
 				// rather than as text, so "1.10" is greater than "1.9".
-				nvc = Utilities.ToNameValueCollection(client.UploadString("https://api.vendor.example/version/latest", Utilities.ToNameValueString(nvc)));
+				nvc = Utilities.ToNameValueCollection(client.UploadString(Core.URL_UPDATES, Utilities.ToNameValueString(nvc)));
 
 				Version latestVersion = new Version(nvc["version"]);
 				
