@@ -43,7 +43,10 @@ namespace ThinkHighlight.Tests
                 {
                     var text = (string)form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
                     Messages.Add(text);
-                    form.DialogResult = Answer(text);
+                    var answer = Answer(text);
+                    // A box shown from a worker thread is answered on that thread.
+                    if (form.InvokeRequired) form.BeginInvoke(new Action(() => form.DialogResult = answer));
+                    else form.DialogResult = answer;
                 }
                 else if (_handlers.TryGetValue(form.GetType(), out var handler))
                 {
