@@ -172,17 +172,18 @@ namespace StandIns.SqlServer
         {
             var data = _buffer.ToArray();
             _buffer.SetLength(0);
+            var offset = 0;
             var packetId = 1;
-            for (var offset = 0; offset == 0 || offset < data.Length; packetId++)
+            do
             {
                 var length = Math.Min(_packetSize - 8, data.Length - offset);
                 var last = offset + length >= data.Length;
-                var header = new byte[] { TABULAR, (byte)(last ? 1 : 0), (byte)((length + 8) >> 8), (byte)(length + 8), 0, 51, (byte)packetId, 0 };
+                var header = new byte[] { TABULAR, (byte)(last ? 1 : 0), (byte)((length + 8) >> 8), (byte)(length + 8), 0, 51, (byte)packetId++, 0 };
                 _stream.Write(header, 0, 8);
                 _stream.Write(data, offset, length);
                 offset += length;
-                if (length == 0) break;
             }
+            while (offset < data.Length);
         }
 
         private void Prelogin()
@@ -381,8 +382,7 @@ namespace StandIns.SqlServer
         {
             var end = reader.BaseStream.Position;
             reader.BaseStream.Position = start;
-            var info = reader.ReadBytes((int)(end - start));
-            return info;
+            return reader.ReadBytes((int)(end - start));
         }
 
         private static byte[] ReadPlp(BinaryReader reader)
