@@ -84,6 +84,14 @@ namespace ThinkHighlight.Tests
         }
 
         [Fact]
+        public void TopFragmentEncodesTheTextAroundTheHit()
+        {
+            var result = Extract("top-fragment", 200, "Tom & Jerry <b>fixed</b> the red car last week.", Context((0, 1, "red"), (0, 2, "car")));
+
+            Assert.Equal("Tom &amp; Jerry &lt;b&gt;fixed&lt;/b&gt; the <em class=\"g0\">red car</em> last week", result);
+        }
+
+        [Fact]
         public void TopFragmentWithoutAnyHitIsNull()
         {
             Assert.Null(Extract("top-fragment", 60, LongText(), Context((0, 1, "missing"))));

@@ -589,11 +589,15 @@ namespace SqlServerHelpers
 
         /// <summary>
         /// Text comes from _fragmentString, the copies PrintRemainder made, because the parser
-        /// buffers may since have been overwritten. Returns null when no window held a match.
+        /// buffers may since have been overwritten, and is HTML-encoded as baseline's is; the
+        /// positions in _fragmentString stay those of the raw text. Returns null when no window
+        /// held a match.
         /// </summary>
         public string getFragment()
         {
             if (_bestFragment == null) return null;
+
+            string Text(int start, int length) => TextHelper.HtmlEncode(_fragmentString.GetStringFromBuffer(start, length) ?? "");
 
             var builder = new StringBuilder();
             var position = _bestFragment.ActiveBeginningPosition;
@@ -603,12 +607,12 @@ namespace SqlServerHelpers
                 builder.Append("... ");
             foreach (var segment in _bestFragment.Segments)
             {
-                builder.Append(_fragmentString.GetStringFromBuffer(position, segment.ActiveBeginningPosition - position));
+                builder.Append(Text(position, segment.ActiveBeginningPosition - position));
                 builder.Append("<em class=\"g").Append(segment.Term.Id()).Append("\">");
-                builder.Append(_fragmentString.GetStringFromBuffer(segment.ActiveBeginningPosition, segment.ActiveLength)).Append("</em>");
+                builder.Append(Text(segment.ActiveBeginningPosition, segment.ActiveLength)).Append("</em>");
                 position = segment.ActiveBeginningPosition + segment.ActiveLength;
             }
-            builder.Append(_fragmentString.GetStringFromBuffer(position, endPosition - position));
+            builder.Append(Text(position, endPosition - position));
             // A trailing ellipsis marks text that continued past the fragment's end.
             if (endPosition < _lastEndAdded)
                 builder.Append(" ...");

@@ -2,7 +2,8 @@
  * Reads a document through its IFilter as text. The filter is created from its DLL, loaded from a
  * stream through IPersistStream, and walked chunk by chunk: text chunks become the reader's text,
  * with a space or line break where a chunk starts a new word or more, and, when asked for at
- * load, value chunks are kept as property values.
+ * load, value chunks and text chunks that carry a property other than the contents are kept as
+ * property values.
  */
 using System;
 using System.Collections.Generic;
@@ -11,6 +12,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
+using System.Text;
 
 namespace 쁳
 {
@@ -80,6 +82,8 @@ namespace 쁳
     private const int CHUNK_NO_BREAK = 0;
     private const int CHUNK_EOW = 1;
     private const uint PRSPEC_PROPID = 1;
+    private const int PID_STG_CONTENTS = 19;
+    private static readonly Guid PSGUID_STORAGE = new("B725F130-47EF-101A-A5F1-02608C9EEBAC");
     private const int FILTER_E_END_OF_CHUNKS = unchecked((int)0x80041700);
     private const int FILTER_E_NO_MORE_TEXT = unchecked((int)0x80041701);
     private const int FILTER_E_EMBEDDING_UNAVAILABLE = unchecked((int)0x80041707);
@@ -107,7 +111,7 @@ namespace 쁳
     private int locale;
 
     /// <summary>
-    /// Value chunks read so far, when the filter was initialized for them.
+    /// Property values read so far, when the filter was initialized for them.
     /// </summary>
     public readonly List<(Guid PropertySet, int PropertyId, string Value)> Properties = new();
 
@@ -207,7 +211,7 @@ namespace 쁳
     }
 
     /// <summary>
-    /// Moves to the next text chunk, keeping the value chunks passed on the way.
+    /// Moves to the next chunk of document text, keeping the property chunks passed on the way.
     /// </summary>
     private void NextChunk()
     {
@@ -228,6 +232,13 @@ namespace 쁳
           Marshal.ThrowExceptionForHR(result);
         }
 
+        // Initialized for properties, a filter reports some, such as the title, as text chunks.
+        if ((chunk.flags & CHUNK_TEXT) != 0 && this.filterFlag && chunk.attribute.psProperty.ulKind == PRSPEC_PROPID && !(chunk.attribute.guidPropSet == PSGUID_STORAGE && chunk.attribute.psProperty.data.ToInt64() == PID_STG_CONTENTS))
+        {
+          this.ReadText(chunk.attribute);
+          continue;
+        }
+
         if ((chunk.flags & CHUNK_TEXT) != 0)
         {
           this.locale = (int)chunk.locale;
@@ -246,6 +257,36 @@ namespace 쁳
           this.ReadValue(chunk.attribute);
         }
       }
+    }
+
+    /// <summary>
+    /// Reads the current text chunk whole as the value of property. The buffer is empty while
+    /// NextChunk runs, so it serves here.
+    /// </summary>
+    private void ReadText(FULLPROPSPEC property)
+    {
+      StringBuilder text = new();
+      while (true)
+      {
+        uint count = (uint)this.buffer.Length;
+        int result = this.filter.GetText(ref count, this.buffer);
+        if (result == FILTER_E_NO_MORE_TEXT)
+        {
+          break;
+        }
+        if (result < 0)
+        {
+          Marshal.ThrowExceptionForHR(result);
+        }
+
+        text.Append(this.buffer, 0, (int)count);
+        if (result == FILTER_S_LAST_TEXT)
+        {
+          break;
+        }
+      }
+
+      this.Properties.Add((property.guidPropSet, (int)property.psProperty.data.ToInt64(), text.ToString()));
     }
 
     private void ReadValue(FULLPROPSPEC property)

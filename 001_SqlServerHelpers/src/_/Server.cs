@@ -5,7 +5,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Data.SqlClient;
 using System.Globalization;
 using Microsoft.Win32;
@@ -66,6 +65,7 @@ namespace 쁳
     private static int majorVersion = -1;
     private static Dictionary<string, ComClassInfo> filters;
     private static Dictionary<int, ComClassInfo> wordBreakers;
+    private static Dictionary<int, 쁱> propertyLists;
 
     public static SqlConnection br() => new("context connection=true");
 
@@ -101,8 +101,9 @@ namespace 쁳
     public static bool 쁱() => majorVersion >= 11;
 
     /// <summary>
-    /// Loads once the filters of sys.fulltext_document_types and the word breakers registered
-    /// under the instance's MSSearch registry key.
+    /// Loads once the filters of sys.fulltext_document_types, the word breakers registered under
+    /// the instance's MSSearch registry key and, where the server has them, the search property
+    /// lists, so that no second context connection is needed while a HighlightContext holds one.
     /// </summary>
     public static void 쁨()
     {
@@ -113,56 +114,98 @@ namespace 쁳
           return;
         }
 
-        Dictionary<string, ComClassInfo> documentTypes = new(StringComparer.OrdinalIgnoreCase);
+        List<(string Extension, Guid ClassId, string Path)> documentTypes = new();
+        Dictionary<int, 쁱> lists = new();
         string instanceName;
 
         using (SqlConnection connection = br())
-        using (SqlCommand command = new("SELECT document_type, class_id, path FROM sys.fulltext_document_types;SELECT CAST(SERVERPROPERTY('InstanceName') AS nvarchar(128))", connection))
+        using (SqlCommand command = new("SELECT document_type, class_id, path FROM sys.fulltext_document_types;SELECT CAST(SERVERPROPERTY('InstanceName') AS nvarchar(128))" + (쁱() ? ";SELECT property_list_id, property_set_guid, property_int_id, property_name FROM sys.registered_search_properties" : null), connection))
         {
           connection.Open();
           using (SqlDataReader reader = command.ExecuteReader())
           {
             while (reader.Read())
             {
-              documentTypes[reader.GetString(0).TrimStart('.')] = new(reader.GetGuid(1), reader.GetString(2));
+              // path is NULL for callers outside the serveradmin role; the registry gives it then.
+              documentTypes.Add((reader.GetString(0).TrimStart('.'), reader.GetGuid(1), reader.IsDBNull(2) ? null : reader.GetString(2)));
             }
 
             reader.NextResult();
             instanceName = reader.Read() && !reader.IsDBNull(0) ? reader.GetString(0) : "MSSQLSERVER";
+
+            if (reader.NextResult())
+            {
+              while (reader.Read())
+              {
+                if (!lists.TryGetValue(reader.GetInt32(0), out 쁱 list))
+                {
+                  lists[reader.GetInt32(0)] = list = new();
+                }
+                list.Add(reader.GetGuid(1), reader.GetInt32(2), reader.GetString(3));
+              }
+            }
           }
         }
 
-        wordBreakers = LoadWordBreakers(instanceName);
-        filters = documentTypes;
+        using (RegistryKey search = SearchKey(instanceName))
+        {
+          wordBreakers = LoadWordBreakers(search);
+          propertyLists = lists;
+
+          Dictionary<string, ComClassInfo> result = new(StringComparer.OrdinalIgnoreCase);
+          foreach ((string extension, Guid classId, string path) in documentTypes)
+          {
+            if ((path ?? ClassPath(search, classId.ToString("B"))) is string libraryPath)
+            {
+              result[extension] = new(classId, libraryPath);
+            }
+          }
+          filters = result;
+        }
       }
     }
 
-    private static Dictionary<int, ComClassInfo> LoadWordBreakers(string instanceName)
+    /// <summary>
+    /// The instance's MSSearch registry key, or null when the instance isn't registered.
+    /// </summary>
+    private static RegistryKey SearchKey(string instanceName)
+    {
+      using (RegistryKey names = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server\Instance Names\SQL"))
+      {
+        return names?.GetValue(instanceName) is string instanceId ? Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server\" + instanceId + @"\MSSearch") : null;
+      }
+    }
+
+    /// <summary>
+    /// A class's DLL as the instance's MSSearch\CLSID key registers it, else as its COM
+    /// registration (InprocServer32) does; null when neither has it.
+    /// </summary>
+    private static string ClassPath(RegistryKey search, string classId)
+    {
+      using (RegistryKey classKey = search?.OpenSubKey(@"CLSID\" + classId))
+      using (RegistryKey server = Registry.ClassesRoot.OpenSubKey(@"CLSID\" + classId + @"\InprocServer32"))
+      {
+        return classKey?.GetValue(null) as string ?? server?.GetValue(null) as string;
+      }
+    }
+
+    private static Dictionary<int, ComClassInfo> LoadWordBreakers(RegistryKey search)
     {
       Dictionary<int, ComClassInfo> result = new();
 
-      using (RegistryKey names = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server\Instance Names\SQL"))
+      using (RegistryKey languages = search?.OpenSubKey("Language"))
       {
-        if (names?.GetValue(instanceName) is not string instanceId)
+        foreach (string language in languages?.GetSubKeyNames() ?? new string[0])
         {
-          return result;
-        }
-
-        using (RegistryKey search = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server\" + instanceId + @"\MSSearch"))
-        using (RegistryKey languages = search?.OpenSubKey("Language"))
-        {
-          foreach (string language in languages?.GetSubKeyNames() ?? new string[0])
+          using (RegistryKey key = languages.OpenSubKey(language))
           {
-            using (RegistryKey key = languages.OpenSubKey(language))
+            if (key.GetValue("Locale") is int lcid && key.GetValue("WBreakerClass") is string classId)
             {
-              if (key.GetValue("Locale") is int lcid && key.GetValue("WBreakerClass") is string classId)
+              using (RegistryKey classKey = search.OpenSubKey(@"CLSID\" + classId))
               {
-                using (RegistryKey classKey = search.OpenSubKey(@"CLSID\" + classId))
+                if (classKey?.GetValue(null) is string path)
                 {
-                  if (classKey?.GetValue(null) is string path)
-                  {
-                    result[lcid] = new(new Guid(classId), path);
-                  }
+                  result[lcid] = new(new Guid(classId), path);
                 }
               }
             }
@@ -186,30 +229,6 @@ namespace 쁳
     /// <summary>
     /// The registered properties of a search property list; false for -1 or an unknown list.
     /// </summary>
-    public static bool 쁳(int propertyListId, out 쁱 propertyList)
-    {
-      propertyList = null;
-      if (propertyListId == -1)
-      {
-        return false;
-      }
-
-      using (SqlConnection connection = br())
-      using (SqlCommand command = new("SELECT property_set_guid, property_int_id, property_name FROM sys.registered_search_properties WHERE property_list_id = @property_list_id", connection))
-      {
-        command.Parameters.Add("@property_list_id", SqlDbType.Int).Value = propertyListId;
-        connection.Open();
-        using (SqlDataReader reader = command.ExecuteReader())
-        {
-          while (reader.Read())
-          {
-            propertyList ??= new();
-            propertyList.Add(reader.GetGuid(0), reader.GetInt32(1), reader.GetString(2));
-          }
-        }
-      }
-
-      return propertyList != null;
-    }
+    public static bool 쁳(int propertyListId, out 쁱 propertyList) => propertyLists.TryGetValue(propertyListId, out propertyList);
   }
 }
