@@ -188,25 +188,35 @@ namespace 쁳
           continue;
         }
 
-        uint count = (uint)this.buffer.Length;
-        int result = this.filter.GetText(ref count, this.buffer);
-        if (result == FILTER_E_NO_MORE_TEXT)
-        {
-          this.inTextChunk = false;
-          continue;
-        }
-        if (result < 0)
-        {
-          Marshal.ThrowExceptionForHR(result);
-        }
-
-        this.bufferLength = (int)count;
-        if (result == FILTER_S_LAST_TEXT)
-        {
-          this.inTextChunk = false;
-        }
+        this.GetText();
       }
 
+      return true;
+    }
+
+    /// <summary>
+    /// Reads the next piece of the current text chunk into the buffer, setting bufferLength, and
+    /// clears inTextChunk at the chunk's end; false when the chunk had no more text.
+    /// </summary>
+    private bool GetText()
+    {
+      uint count = (uint)this.buffer.Length;
+      int result = this.filter.GetText(ref count, this.buffer);
+      if (result == FILTER_E_NO_MORE_TEXT)
+      {
+        this.inTextChunk = false;
+        return false;
+      }
+      if (result < 0)
+      {
+        Marshal.ThrowExceptionForHR(result);
+      }
+
+      this.bufferLength = (int)count;
+      if (result == FILTER_S_LAST_TEXT)
+      {
+        this.inTextChunk = false;
+      }
       return true;
     }
 
@@ -261,30 +271,17 @@ namespace 쁳
 
     /// <summary>
     /// Reads the current text chunk whole as the value of property. The buffer is empty while
-    /// NextChunk runs, so it serves here.
+    /// NextChunk runs, so it serves here and is left empty again.
     /// </summary>
     private void ReadText(FULLPROPSPEC property)
     {
       StringBuilder text = new();
-      while (true)
+      this.inTextChunk = true;
+      while (this.inTextChunk && this.GetText())
       {
-        uint count = (uint)this.buffer.Length;
-        int result = this.filter.GetText(ref count, this.buffer);
-        if (result == FILTER_E_NO_MORE_TEXT)
-        {
-          break;
-        }
-        if (result < 0)
-        {
-          Marshal.ThrowExceptionForHR(result);
-        }
-
-        text.Append(this.buffer, 0, (int)count);
-        if (result == FILTER_S_LAST_TEXT)
-        {
-          break;
-        }
+        text.Append(this.buffer, 0, this.bufferLength);
       }
+      this.bufferLength = 0;
 
       this.Properties.Add((property.guidPropSet, (int)property.psProperty.data.ToInt64(), text.ToString()));
     }
