@@ -109,6 +109,16 @@ namespace ThinkHighlight.Tests
         }
 
         [Fact]
+        public void ASecondExtractionWithTheSameParserFindsTheSameHits()
+        {
+            using (var parser = new xThinkHighlightParser(Context((0, 1, "alpha"), (1, 1, "omega")), new TestWordBreaker()))
+            {
+                var first = parser.ExtractFragment("complete", 0, new StringReader(LongText()));
+                Assert.Equal(first, parser.ExtractFragment("complete", 0, new StringReader(LongText())));
+            }
+        }
+
+        [Fact]
         public void PhraseIsHighlightedOnlyWhereBothWordsFollowEachOther()
         {
             var result = Extract("complete", 0, "a red car and a red bus", Context((0, 1, "red"), (0, 2, "car")));

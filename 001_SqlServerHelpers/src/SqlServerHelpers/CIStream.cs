@@ -67,9 +67,9 @@ namespace SqlServerHelpers
         }
 
         /// <summary>
-        /// Copies in 4096-byte blocks until cb bytes are counted or the source returns 0. The same
-        /// total is reported as both read and written, and pstm's own written count is not
-        /// requested.
+        /// Copies in blocks of at most 4096 bytes until cb bytes are copied or the source returns
+        /// 0. The same total is reported as both read and written, and pstm's own written count is
+        /// not requested.
         /// </summary>
         public void CopyTo(IStream pstm, long cb, IntPtr pcbRead, IntPtr pcbWritten)
         {
@@ -79,7 +79,7 @@ namespace SqlServerHelpers
             var actuallyRead = 0L;
             while (actuallyRead < cb)
             {
-                var read = _stream.Read(buffer, 0, buffer.Length);
+                var read = _stream.Read(buffer, 0, (int)Math.Min(buffer.Length, cb - actuallyRead));
                 if (read == 0)
                 {
                     break;
@@ -202,25 +202,35 @@ namespace SqlServerHelpers
             txn = connection.BeginTransaction();
             byte[] txnContext;
 
-            using (SqlCommand cmd = new SqlCommand("SELECT GET_FILESTREAM_TRANSACTION_CONTEXT()", connection, txn))
+            try
             {
-                // GET_FILESTREAM_TRANSACTION_CONTEXT returns the token of the current transaction,
-                // which is why the command runs inside txn.
-                txnContext = (byte[])cmd.ExecuteScalar();
+                using (SqlCommand cmd = new SqlCommand("SELECT GET_FILESTREAM_TRANSACTION_CONTEXT()", connection, txn))
+                {
+                    // GET_FILESTREAM_TRANSACTION_CONTEXT returns the token of the current
+                    // transaction, which is why the command runs inside txn.
+                    txnContext = (byte[])cmd.ExecuteScalar();
+                }
+                _stream = new SqlFileStream(path, txnContext, FileAccess.Read);
             }
-            _stream = new SqlFileStream(path, txnContext, FileAccess.Read);
+            catch
+            {
+                // Disposing an uncommitted transaction rolls it back.
+                txn.Dispose();
+                throw;
+            }
         }
 
         /// <summary>
-        /// Commits the transaction before the base class disposes the stream.
+        /// Commits the transaction after the base class has disposed the stream, so its handle is
+        /// closed first.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
+            base.Dispose(disposing);
             if (disposing && txn != null)
             {
                 txn.Commit();
             }
-            base.Dispose(disposing);
         }
     }
 
@@ -342,13 +352,17 @@ namespace SqlServerHelpers
         }
 
         /// <summary>
-        /// Advances _position by the number of bytes returned.
+        /// Advances _position by the number of bytes returned; the count is written to pcbRead only
+        /// when a pointer is given.
         /// </summary>
         public void Read(byte[] pv, int cb, IntPtr pcbRead)
         {
             var read = Read(_position, pv, 0, cb);
             _position += read;
-            Marshal.WriteInt32(pcbRead, (int)read);
+            if (pcbRead != IntPtr.Zero)
+            {
+                Marshal.WriteInt32(pcbRead, (int)read);
+            }
         }
 
         public void Revert()
@@ -369,7 +383,7 @@ namespace SqlServerHelpers
                     _position += dlibMove;
                     break;
                 case System.IO.SeekOrigin.End:
-                    _position = _dataLength - dlibMove;
+                    _position = _dataLength + dlibMove;
                     break;
             }
             if (plibNewPosition != IntPtr.Zero)

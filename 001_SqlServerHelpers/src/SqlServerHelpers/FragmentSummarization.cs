@@ -96,6 +96,7 @@ namespace SqlServerHelpers
             WordSink.Reset();
 
             BufferStartPosition = 0;
+            _consumedLength = 0;
             m_bufferIndex = 0;
             _isEof = false;
 
@@ -908,7 +909,7 @@ namespace SqlServerHelpers
             private readonly int _activeLength;
             private readonly int _sentenceOffset;
             private readonly List<SegmentNode> _segments;
-            private int _score;
+            private double _score;
 
             public FragmentNode(WindowNode head, int endPosition, List<SegmentNode> segments, int fragmentLength, bool isSentenceEnd, int gapCount)
             {
@@ -938,7 +939,7 @@ namespace SqlServerHelpers
             /// </summary>
             private void ComputeScore()
             {
-                var score = 0;
+                var score = 0d;
                 var distance = 0;
                 var previousWordIndex = -1;
                 for (var index = 0; index < Segments.Count; index++)
@@ -950,9 +951,9 @@ namespace SqlServerHelpers
                         distance += Math.Abs(wordIndex - previousWordIndex);
                     previousWordIndex = wordIndex;
                 }
-                score += (int)Math.Pow(10d, Segments.Count);
+                score += Math.Pow(10d, Segments.Count);
                 score -= distance * 20;
-                score += (int)Math.Pow(140d, BitUtil.CountBits(_termMask));
+                score += Math.Pow(140d, BitUtil.CountBits(_termMask));
                 score -= (Segments[0].WordIndex - _firstWordCount) * 10;
                 if (SentenceOffset == 0)
                     score += 2000;
@@ -982,7 +983,7 @@ namespace SqlServerHelpers
                 get { return _segments; }
             }
 
-            public int Score
+            public double Score
             {
                 get { return _score; }
                 private set { _score = value; }

@@ -33,7 +33,7 @@ namespace 쁳
     /// Written first by BuildContextData and checked first by the constructor; changing the order
     /// or types of the layout means changing both methods together.
     /// </summary>
-    private const byte ContextVersion = 1; // Version
+    private const byte ContextVersion = 2; // Version
 
     private readonly SqlConnection connection;
 
@@ -122,8 +122,8 @@ namespace 쁳
             // LanguageId and AccentSensitive from this instance, so both must already be set.
             this.termGroups = new(this);
 
-            // The count is a single byte, matching the placeholder that BuildContextData patches.
-            byte expansionCount = reader.ReadByte();
+            // The count is an int, matching the placeholder that BuildContextData patches.
+            int expansionCount = reader.ReadInt32();
 
             while (expansionCount-- > 0)
             {
@@ -325,11 +325,11 @@ namespace 쁳
                 writer.Write(propertyListId); // PropertyListId
                 writer.Write(hasFileTables && !dataReader.IsDBNull(ordinal) ? dataReader.GetBoolean(ordinal) : false); // IsFileTable
 
-                // The term count is unknown until the second result set has been read, so a byte
+                // The term count is unknown until the second result set has been read, so an int
                 // is reserved here and overwritten after the loop.
                 int countPosition = (int)writer.BaseStream.Position;
 
-                writer.Write((byte)0); // Placeholder for number of expansions
+                writer.Write(0); // Placeholder for number of expansions
 
                 if (dataReader.NextResult())
                 {
@@ -351,7 +351,7 @@ namespace 쁳
                   // Only reached when a second result set exists; otherwise the placeholder zero
                   // stays and means no terms.
                   writer.Seek(countPosition, SeekOrigin.Begin);
-                  writer.Write((byte)count);
+                  writer.Write(count);
                 }
               }
             }
@@ -622,21 +622,24 @@ namespace 쁳
   internal static class TextHelper
   {
     /// <summary>
-    /// Matches whole runs of characters outside the listed ranges, so ReplaceInvalidXmlCharacters
-    /// swaps each run for one replacement.
+    /// Matches whole runs of characters outside the listed ranges and of surrogates that are not
+    /// part of a pair, so ReplaceInvalidXmlCharacters swaps each run for one replacement. A
+    /// surrogate pair stands for a character from U+10000 up, which XML allows.
     /// </summary>
-    public static readonly Regex InvalidXmlCharacters = new("[^" +
+    public static readonly Regex InvalidXmlCharacters = new("(?:[^" +
                                           "\\u0009" +
                                           "\\u000A" +
                                           "\\u000D" +
                                           "\\u0020-\\uD7FF" +
                                           "\\uE000-\\uFFFD" +
-                                          "\\u10000-\\u10FFF]+", RegexOptions.Compiled);
+                                          "\\uD800-\\uDFFF]" +
+                                          "|[\\uD800-\\uDBFF](?![\\uDC00-\\uDFFF])" +
+                                          "|(?<![\\uD800-\\uDBFF])[\\uDC00-\\uDFFF])+", RegexOptions.Compiled);
 
     /// <summary>
-    /// Doubling brackets lets a name sit inside [...] in SQL; for example a]b becomes a]]b.
+    /// Doubling closing brackets lets a name sit inside [...] in SQL; for example a]b becomes a]]b.
     /// </summary>
-    public static string EscapeIdentifier(string value) => value.Replace("[", "[[").Replace("]", "]]");
+    public static string EscapeIdentifier(string value) => value.Replace("]", "]]");
     /// <summary>
     /// Doubling quotes keeps a value inside a single-quoted literal; for example it's becomes
     /// it''s.
