@@ -64,6 +64,7 @@ namespace GarneLix.ThinkHighlight.Manager
             e.Graphics.DrawLine(pen, 10, y, x, y);
             pen.Color = Color.White;
             e.Graphics.DrawLine(pen, 10, (y + 1), x, (y + 1));
+            pen.Dispose();
         }
 
         private void comboBoxAuthentication_SelectedIndexChanged(object sender, EventArgs e)

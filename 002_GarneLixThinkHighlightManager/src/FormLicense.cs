@@ -363,6 +363,7 @@ namespace GarneLix.ThinkHighlight.Manager
 			e.Graphics.DrawLine(bk, 0, h, w, h);
 			bk.Color = Color.White;
 			e.Graphics.DrawLine(bk, 0, h + 1, w, h + 1);
+			bk.Dispose();
 		}
 
 		/// <summary>

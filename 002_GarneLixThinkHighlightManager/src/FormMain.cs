@@ -418,152 +418,167 @@ private void toolStripMenuClrProperties_Click(object sender, EventArgs e)
 {
 	StartBatch();
 
-	ConsoleWriteLine("CLR PROPERTIES");
-
-	using (SqlCommand cmd = _cn.CreateCommand())
+	try
 	{
-		cmd.CommandTimeout = SQL_COMMAND_TIMEOUT;
-		cmd.CommandText =
-			"SELECT name, value FROM sys.dm_clr_properties";
+		ConsoleWriteLine("CLR PROPERTIES");
 
-		using (SqlDataReader reader = cmd.ExecuteReader(CommandBehavior.SingleResult))
+		using (SqlCommand cmd = _cn.CreateCommand())
 		{
-			while (reader.Read())
+			cmd.CommandTimeout = SQL_COMMAND_TIMEOUT;
+			cmd.CommandText =
+				"SELECT name, value FROM sys.dm_clr_properties";
+
+			using (SqlDataReader reader = cmd.ExecuteReader(CommandBehavior.SingleResult))
 			{
-				ConsoleWriteLine(reader.GetString(0) + ": " + reader.GetString(1));
+				while (reader.Read())
+				{
+					ConsoleWriteLine(reader.GetString(0) + ": " + reader.GetString(1));
+				}
 			}
 		}
 	}
-
-	EndBatch();
+	finally
+	{
+		EndBatch();
+	}
 }
 
 private void toolStripMenuAppDomains_Click(object sender, EventArgs e)
 {
 	StartBatch();
 
-	using (SqlCommand cmd = _cn.CreateCommand())
+	try
 	{
-		string databaseName = (string)toolStripComboBoxDatabases.SelectedItem;
-		
-		cmd.CommandTimeout = SQL_COMMAND_TIMEOUT;
-		cmd.CommandText =
-			"USE " + QuoteName(databaseName) + "\r\n" +
-			"SELECT\r\n" + 
-			"   ad.appdomain_id,\r\n" +
-			"   ad.appdomain_name,\r\n" +
-			"   ad.creation_time,\r\n" +
-			"   ad.user_id,\r\n" +
-			"   ad.state,\r\n" +
-			"   ad.strong_refcount,\r\n" +
-			"   ad.weak_refcount,\r\n" +
-			"   ad.cost,\r\n" +
-			"   ad.value,\r\n" +
-			"   la.assembly_id,\r\n" +
-			"   la.load_time,\r\n" +
-			"   a.name\r\n" +
-			"FROM\r\n" +
-			"   sys.dm_clr_appdomains ad INNER JOIN\r\n" +
-			"   sys.dm_clr_loaded_assemblies la ON ad.appdomain_address = la.appdomain_address INNER JOIN\r\n" +
-			"   sys.assemblies a ON la.assembly_id = a.assembly_id\r\n" + 
-			"WHERE\r\n" +
-			"   ad.db_id = DB_ID()\r\n" +
-			"ORDER BY\r\n" +
-			"   ad.appdomain_id";
-
-		using (SqlDataReader reader = cmd.ExecuteReader(CommandBehavior.SingleResult))
+		using (SqlCommand cmd = _cn.CreateCommand())
 		{
-			// Rows come one per loaded assembly and are ordered by appdomain_id. The AppDomain
-			// header is printed only when the id changes, with the assemblies listed under it.
-			// Starting at 0 means the first row prints its header unless its id is 0.
-			int lastId = 0;
+			string databaseName = (string)toolStripComboBoxDatabases.SelectedItem;
+		
+			cmd.CommandTimeout = SQL_COMMAND_TIMEOUT;
+			cmd.CommandText =
+				"USE " + QuoteName(databaseName) + "\r\n" +
+				"SELECT\r\n" + 
+				"   ad.appdomain_id,\r\n" +
+				"   ad.appdomain_name,\r\n" +
+				"   ad.creation_time,\r\n" +
+				"   ad.user_id,\r\n" +
+				"   ad.state,\r\n" +
+				"   ad.strong_refcount,\r\n" +
+				"   ad.weak_refcount,\r\n" +
+				"   ad.cost,\r\n" +
+				"   ad.value,\r\n" +
+				"   la.assembly_id,\r\n" +
+				"   la.load_time,\r\n" +
+				"   a.name\r\n" +
+				"FROM\r\n" +
+				"   sys.dm_clr_appdomains ad INNER JOIN\r\n" +
+				"   sys.dm_clr_loaded_assemblies la ON ad.appdomain_address = la.appdomain_address INNER JOIN\r\n" +
+				"   sys.assemblies a ON la.assembly_id = a.assembly_id\r\n" + 
+				"WHERE\r\n" +
+				"   ad.db_id = DB_ID()\r\n" +
+				"ORDER BY\r\n" +
+				"   ad.appdomain_id";
 
-			if (!reader.HasRows)
+			using (SqlDataReader reader = cmd.ExecuteReader(CommandBehavior.SingleResult))
 			{
-				ConsoleWriteLine("No AppDomains");
-			}
-			else
-			{
-				ConsoleWriteLine("APPDOMAIN(S) INFORMATION");
+				// Rows come one per loaded assembly and are ordered by appdomain_id. The AppDomain
+				// header is printed only when the id changes, with the assemblies listed under it.
+				// Starting at 0 means the first row prints its header unless its id is 0.
+				int lastId = 0;
 
-				while (reader.Read())
+				if (!reader.HasRows)
 				{
-					int id = reader.GetInt32(0);
+					ConsoleWriteLine("No AppDomains");
+				}
+				else
+				{
+					ConsoleWriteLine("APPDOMAIN(S) INFORMATION");
 
-					if (lastId != id)
+					while (reader.Read())
 					{
-						lastId = id;
+						int id = reader.GetInt32(0);
+
+						if (lastId != id)
+						{
+							lastId = id;
+
+							ConsoleWriteLine(
+								"appdomain_id: " + reader.GetInt32(0).ToString() + "\r\n" +
+								"appdomain_name: " + reader.GetString(1) + "\r\n" +
+								"creation_time: " + reader.GetDateTime(2).ToString() + "\r\n" +
+								"user_id: " + reader.GetInt32(3).ToString() + "\r\n" +
+								"state: " + reader.GetString(4) + "\r\n" +										
+								"strong_refcount: " + reader.GetInt32(5).ToString() + "\r\n" +
+								"weak_refcount: " + reader.GetInt32(6).ToString() + "\r\n" +
+								"cost: " + reader.GetInt32(7).ToString() + "\r\n" +
+								"value: " + reader.GetInt32(8).ToString());
+						}
 
 						ConsoleWriteLine(
-							"appdomain_id: " + reader.GetInt32(0).ToString() + "\r\n" +
-							"appdomain_name: " + reader.GetString(1) + "\r\n" +
-							"creation_time: " + reader.GetDateTime(2).ToString() + "\r\n" +
-							"user_id: " + reader.GetInt32(3).ToString() + "\r\n" +
-							"state: " + reader.GetString(4) + "\r\n" +										
-							"strong_refcount: " + reader.GetInt32(5).ToString() + "\r\n" +
-							"weak_refcount: " + reader.GetInt32(6).ToString() + "\r\n" +
-							"cost: " + reader.GetInt32(7).ToString() + "\r\n" +
-							"value: " + reader.GetInt32(8).ToString());
+							"|-- assembly_id: " + reader.GetInt32(9).ToString() + "\r\n" +
+							"    load_time: " + reader.GetDateTime(10).ToString() + "\r\n" +
+							"    name: " + reader.GetString(11));
 					}
-
-					ConsoleWriteLine(
-						"|-- assembly_id: " + reader.GetInt32(9).ToString() + "\r\n" +
-						"    load_time: " + reader.GetDateTime(10).ToString() + "\r\n" +
-						"    name: " + reader.GetString(11));
 				}
 			}
 		}
 	}
-
-	EndBatch();
+	finally
+	{
+		EndBatch();
+	}
 }
 
 private void toolStripMenuLicenseInformation_Click(object sender, EventArgs e)
 {
 	StartBatch();
 
-	using (SqlCommand cmd = _cn.CreateCommand())
+	try
 	{
-		SqlParameterCollection parameters = cmd.Parameters;
-		parameters.Add("@name", SqlDbType.NVarChar).Value = "IT_ThinkHighlight";
-		// The license is stored as an extended property on master. It is read as sql_variant, and
-		// the value is DBNull when the property is absent.
-		parameters.Add("@value", SqlDbType.Variant).Direction = ParameterDirection.Output;
-
-		cmd.CommandTimeout = SQL_COMMAND_TIMEOUT;
-		cmd.CommandText = 
-			"USE [master]\r\n" +
-		   "SELECT\r\n" +
-		   "   @value = value\r\n" +
-		   "FROM\r\n" +
-		   "   fn_listextendedproperty(@name, NULL, NULL, NULL, NULL, NULL, NULL)";
-		cmd.ExecuteNonQuery();
-
-		object value = parameters["@value"].Value;
-
-		if (value == DBNull.Value)
+		using (SqlCommand cmd = _cn.CreateCommand())
 		{
-			ConsoleWriteLine("No installed license");
-		}
-		else
-		{
-			License license = new License((byte[])value);
+			SqlParameterCollection parameters = cmd.Parameters;
+			parameters.Add("@name", SqlDbType.NVarChar).Value = "IT_ThinkHighlight";
+			// The license is stored as an extended property on master. It is read as sql_variant, and
+			// the value is DBNull when the property is absent.
+			parameters.Add("@value", SqlDbType.Variant).Direction = ParameterDirection.Output;
 
-			ConsoleWriteLine(
-				"LICENSE PROPERTIES\r\n" + 
-				"Edition: " + license.Edition.ToString("N") + (license.Edition == License.DEVELOPER_EDITION ? " (Developer Edition)" : null) + "\r\n" +
-				"Key: " + license.Key.ToString("N"));
+			cmd.CommandTimeout = SQL_COMMAND_TIMEOUT;
+			cmd.CommandText = 
+				"USE [master]\r\n" +
+			   "SELECT\r\n" +
+			   "   @value = value\r\n" +
+			   "FROM\r\n" +
+			   "   fn_listextendedproperty(@name, NULL, NULL, NULL, NULL, NULL, NULL)";
+			cmd.ExecuteNonQuery();
 
-			if (license.ExpirationDate.HasValue) 
-				ConsoleWriteLine("Expiration date: " + license.ExpirationDate.Value.ToShortDateString());
+			object value = parameters["@value"].Value;
 
-			ConsoleWriteLine(
-				"Organization: " + license.Organization + "\r\n" +
-				"Email: " + license.Email);
+			if (value == DBNull.Value)
+			{
+				ConsoleWriteLine("No installed license");
+			}
+			else
+			{
+				License license = new License((byte[])value);
+
+				ConsoleWriteLine(
+					"LICENSE PROPERTIES\r\n" + 
+					"Edition: " + license.Edition.ToString("N") + (license.Edition == License.DEVELOPER_EDITION ? " (Developer Edition)" : null) + "\r\n" +
+					"Key: " + license.Key.ToString("N"));
+
+				if (license.ExpirationDate.HasValue) 
+					ConsoleWriteLine("Expiration date: " + license.ExpirationDate.Value.ToShortDateString());
+
+				ConsoleWriteLine(
+					"Organization: " + license.Organization + "\r\n" +
+					"Email: " + license.Email);
+			}
 		}
 	}
-
-	EndBatch();
+	finally
+	{
+		EndBatch();
+	}
 }
 
 private void toolStripMenuOnlineHelp_Click(object sender, EventArgs e)
@@ -674,11 +689,12 @@ private void EndBatch()
 }
 
 /// <summary>
-/// The text is a composite format string, so braces in it are read as format items.
+/// With args, the text is a composite format string, so braces in it are read as format items;
+/// without them it is written as it is.
 /// </summary>
 private void ConsoleWrite(string text, params string[] args)
 {
-	textBoxLog.AppendText(string.Format(text, args));
+	textBoxLog.AppendText(args.Length == 0 ? text : string.Format(text, args));
 }
 
 private void ConsoleWriteLine()
@@ -688,7 +704,7 @@ private void ConsoleWriteLine()
 
 private void ConsoleWriteLine(string text, params string[] args)
 {
-	if (text != null) textBoxLog.AppendText(string.Format(text, args));
+	if (text != null) textBoxLog.AppendText(args.Length == 0 ? text : string.Format(text, args));
 	textBoxLog.AppendText(Environment.NewLine);
 }
 
