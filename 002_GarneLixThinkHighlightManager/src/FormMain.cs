@@ -704,7 +704,7 @@ private void ConsoleWriteLine()
 
 private void ConsoleWriteLine(string text, params string[] args)
 {
-	if (text != null) textBoxLog.AppendText(args.Length == 0 ? text : string.Format(text, args));
+	if (text != null) ConsoleWrite(text, args);
 	textBoxLog.AppendText(Environment.NewLine);
 }
 
