@@ -24,7 +24,7 @@ namespace SqlServerHelpers
     /// Word sink that drives one extraction per ExtractFragment call; both buffers stay pinned
     /// until Dispose so the word breaker can read them by address.
     /// </summary>
-    internal class xThinkHighlightParser : IDisposable, IWordSink, 쁋
+    internal class xThinkHighlightParser : IDisposable, IWordSink
     {
         /// <summary>
         /// Characters per buffer, and also the length at which emptyBuffer treats the active buffer
@@ -104,7 +104,7 @@ namespace SqlServerHelpers
             {
                 case "baseline": _summarizer = new xThinkHighlightBaselineSummarizer(); break;
                 case "top-fragment": _summarizer = new xThinkHighlightTopFragmentSummarizer(); break;
-                case "complete": _summarizer = new xThinkHightlightCompleteSummarizer(); break;
+                case "complete": _summarizer = new HtmlHighlighter(); break;
                 default: throw new Exception("Unknown summarization strategy");
             }
 
@@ -228,10 +228,6 @@ namespace SqlServerHelpers
 
             return PutWordResult.PUTWORD_ACTION_CONTINUE;
         }
-
-        TermGroupSet 쁋.쁳() => WordSink;
-
-        string 쁋.쁳(int position, int length, bool encode) => GetStringFromParsedBuffer(position, length, encode);
 
         public string GetStringFromParsedBuffer(int position, int length)
         {

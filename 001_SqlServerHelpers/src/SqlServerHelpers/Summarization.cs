@@ -1,10 +1,7 @@
 /*
- * The strategy contract that xThinkHighlightParser drives, the "complete" strategy, which hands
- * every call to HtmlHighlighter and so returns the whole document with every match highlighted,
- * and the bit count the top-fragment score uses.
+ * The strategy contract that xThinkHighlightParser drives (baseline, top-fragment, and
+ * HtmlHighlighter for the whole document), and the bit count the top-fragment score uses.
  */
-using 쁳;
-
 namespace SqlServerHelpers
 {
     internal interface xIFragmentSummarizationStrategy
@@ -30,41 +27,6 @@ namespace SqlServerHelpers
         void FinalizeOnParserReturn(int lastPosition);
 
         string getFragment();
-    }
-
-    internal class xThinkHightlightCompleteSummarizer : xIFragmentSummarizationStrategy
-    {
-        private readonly HtmlHighlighter _highlighter = new HtmlHighlighter();
-
-        public bool SummarizeOnFirstSufficientFragment
-        {
-            get { return _highlighter.쁳(); }
-        }
-
-        public void InitializeSummarizer(xThinkHighlightParser parser, int length)
-        {
-            _highlighter.쁳(parser, length);
-        }
-
-        public bool AddFragment(string word, int position, int length, bool isAltWord)
-        {
-            return _highlighter.쁳(word, position, length, isAltWord);
-        }
-
-        public bool CheckBreak(WordBreakType breakType)
-        {
-            return _highlighter.쁳(breakType);
-        }
-
-        public void FinalizeOnParserReturn(int lastPosition)
-        {
-            _highlighter.쁳(lastPosition);
-        }
-
-        public string getFragment()
-        {
-            return _highlighter.쁨();
-        }
     }
 
     internal static class BitUtil

@@ -20,6 +20,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.SqlServer.Server;
+using SqlServerHelpers;
 
 namespace 쁳
 {
@@ -1079,12 +1080,12 @@ namespace 쁳
   /// each completed group is wrapped in an em element whose class is g plus the group id, such as
   /// g0.
   /// </summary>
-  internal class HtmlHighlighter : 쀒
+  internal class HtmlHighlighter : xIFragmentSummarizationStrategy
   {
-    public bool 쁳() => false;
+    public bool SummarizeOnFirstSufficientFragment => false;
 
     private int lastWordStart = -1;
-    private 쁋 document;
+    private xThinkHighlightParser document;
     private StringBuilder output;
     private int lastOffset;
     /// <summary>
@@ -1093,13 +1094,13 @@ namespace 쁳
     /// </summary>
     private int wordEnd;
 
-    public void 쁳(쁋 document, int length)
+    public void InitializeSummarizer(xThinkHighlightParser document, int length)
     {
       this.document = document;
       this.output = new();
     }
 
-    public bool 쁳(string word, int position, int length, bool marked)
+    public bool AddFragment(string word, int position, int length, bool marked)
     {
       // For a word at a new, non-overlapping position, text up to the word is appended unless a
       // group is mid-phrase; then it is held so the whole phrase can be wrapped.
@@ -1107,31 +1108,31 @@ namespace 쁳
       {
         this.wordEnd = position + length;
         this.lastWordStart = position;
-        if (!this.document.쁳().IsMatching())
+        if (!this.document.WordSink.IsMatching())
         {
-          this.output.Append(this.document.쁳(this.lastOffset, position - this.lastOffset, true));
+          this.output.Append(this.document.GetStringFromParsedBuffer(this.lastOffset, position - this.lastOffset, true));
           this.lastOffset = position;
         }
       }
 
-      var match = this.document.쁳().Match(word, position, length, marked);
+      var match = this.document.WordSink.Match(word, position, length, marked);
       if (match != null)
       {
         // Text from lastOffset to the phrase start is appended first, then the phrase inside em,
         // and lastOffset moves past the phrase so it is not copied again.
-        this.output.Append(this.document.쁳(this.lastOffset, match.Start() - this.lastOffset, true));
-        this.output.Append("<em class=\"g" + match.Group().Id() + "\">").Append(this.document.쁳(match.Start(), match.Length(), true)).Append("</em>");
+        this.output.Append(this.document.GetStringFromParsedBuffer(this.lastOffset, match.Start() - this.lastOffset, true));
+        this.output.Append("<em class=\"g" + match.Group().Id() + "\">").Append(this.document.GetStringFromParsedBuffer(match.Start(), match.Length(), true)).Append("</em>");
         this.lastOffset = match.Start() + match.Length();
       }
 
       return true;
     }
 
-    public bool 쁳(쀘 item) => true;
+    public bool CheckBreak(WordBreakType item) => true;
     /// <summary>
     /// end is inclusive: with lastOffset 20 and end 29, ten characters are appended.
     /// </summary>
-    public void 쁳(int end) => this.output.Append(this.document.쁳(this.lastOffset, end - this.lastOffset + 1, true));
-    public string 쁨() => this.output.ToString();
+    public void FinalizeOnParserReturn(int end) => this.output.Append(this.document.GetStringFromParsedBuffer(this.lastOffset, end - this.lastOffset + 1, true));
+    public string getFragment() => this.output.ToString();
   }
 }
