@@ -12,7 +12,6 @@ using System.Linq;
 using System.Xml;
 using Microsoft.SqlServer.Server;
 using SqlServerHelpers;
-using 쁳;
 
 public static class SqlClr
 {
@@ -95,10 +94,10 @@ public static class SqlClr
     using (HighlightContext highlightContext = new(context.Value, doc_id))
     using (TextReader document = highlightContext.OpenDocument(true))
     {
-      if (document is 쁇 filter)
+      if (document is FilterReader filter)
       {
         filter.ReadToEnd();
-        쁱 propertyList = highlightContext.PropertyList();
+        SearchPropertyList propertyList = highlightContext.PropertyList();
         foreach (var property in filter.Properties.OrderBy(p => new SqlGuid(p.PropertySet)).ThenBy(p => p.PropertyId))
         {
           rows.Add(new object[] { property.PropertySet, property.PropertyId, propertyList?.Name(property.PropertySet, property.PropertyId), property.Value });

@@ -8,7 +8,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using SqlServerHelpers;
 using Xunit;
-using 쁳;
 
 namespace ThinkHighlight.Tests
 {

@@ -16,7 +16,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices.ComTypes;
 using System.Data.SqlClient;
 using System.Data.SqlTypes;
-using 쁳;
 
 namespace SqlServerHelpers
 {

@@ -1,15 +1,8 @@
 /*
  * COM interop declarations of the Windows indexing interfaces that word breakers implement and
  * call back: IWordBreaker, IWordSink, IPhraseSink and the TEXT_SOURCE buffer with its fill
- * callback. The obfuscated names used in _/Context.cs are aliases of these declarations.
+ * callback.
  */
-global using 쁌 = SqlServerHelpers.IWordBreaker;
-global using 쁣 = SqlServerHelpers.IWordSink;
-global using 쁪 = SqlServerHelpers.IPhraseSink;
-global using 쀉 = SqlServerHelpers.CWordBuffer;
-global using 쁀 = SqlServerHelpers.PutWordResult;
-global using 쀘 = SqlServerHelpers.WordBreakType;
-
 using System;
 using System.Runtime.InteropServices;
 

@@ -6,27 +6,19 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace 쁳
+namespace SqlServerHelpers
 {
   /// <summary>
-  /// IClassFactory; 쁳 is CreateInstance.
+  /// IClassFactory.
   /// </summary>
   [ComImport, Guid("00000001-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-  internal interface 쀥
+  internal interface IClassFactory
   {
     [PreserveSig]
-    int 쁳([MarshalAs(UnmanagedType.IUnknown)] object outer, [MarshalAs(UnmanagedType.LPStruct)] Guid interfaceId, [MarshalAs(UnmanagedType.IUnknown)] out object instance);
+    int CreateInstance([MarshalAs(UnmanagedType.IUnknown)] object outer, [MarshalAs(UnmanagedType.LPStruct)] Guid interfaceId, [MarshalAs(UnmanagedType.IUnknown)] out object instance);
   }
 
-  internal static class 쀱
-  {
-    /// <summary>
-    /// IID of IWordBreaker.
-    /// </summary>
-    public static readonly Guid cq = typeof(쁌).GUID;
-  }
-
-  internal static class 쀑
+  internal static class ComLoader
   {
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
     private delegate int DllGetClassObject([MarshalAs(UnmanagedType.LPStruct)] Guid classId, [MarshalAs(UnmanagedType.LPStruct)] Guid interfaceId, [MarshalAs(UnmanagedType.IUnknown)] out object classFactory);
@@ -41,7 +33,7 @@ namespace 쁳
     /// Returns the class factory of classId in the library, or null when the library, its
     /// DllGetClassObject or the class cannot be had.
     /// </summary>
-    public static 쀥 쁳(string libraryPath, Guid classId)
+    public static IClassFactory GetClassFactory(string libraryPath, Guid classId)
     {
       IntPtr module = LoadLibrary(libraryPath);
       if (module == IntPtr.Zero)
@@ -57,7 +49,7 @@ namespace 쁳
 
       DllGetClassObject getClassObject = (DllGetClassObject)Marshal.GetDelegateForFunctionPointer(procedure, typeof(DllGetClassObject));
 
-      return getClassObject(classId, typeof(쀥).GUID, out object factory) == 0 ? factory as 쀥 : null;
+      return getClassObject(classId, typeof(IClassFactory).GUID, out object factory) == 0 ? factory as IClassFactory : null;
     }
   }
 }

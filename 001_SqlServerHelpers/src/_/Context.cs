@@ -20,9 +20,8 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.SqlServer.Server;
-using SqlServerHelpers;
 
-namespace 쁳
+namespace SqlServerHelpers
 {
   /// <summary>
   /// Holds one highlight request: the decoded context, the document key and a connection that stays
@@ -42,7 +41,7 @@ namespace 쁳
     private string schemaName; // schema, escaped
     private int propertyListId;
     private bool isFileTable;
-    private 쀌 columnType;
+    private SystemTypeId columnType;
     /// <summary>
     /// -1 marks a MAX-length column, which OpenDocument streams instead of reading in one piece.
     /// </summary>
@@ -56,7 +55,7 @@ namespace 쁳
     /// </summary>
     private Encoding encoding;
     private string keyColumnName;
-    private 쀌 keyType;
+    private SystemTypeId keyType;
     private short keyLength;
     private readonly object documentKey;
     /// <summary>
@@ -87,7 +86,7 @@ namespace 쁳
             this.tableName = reader.ReadString();
             this.schemaName = reader.ReadString();
             this.columnName = reader.ReadString();
-            this.columnType = (쀌)reader.ReadByte();
+            this.columnType = (SystemTypeId)reader.ReadByte();
             this.columnLength = reader.ReadInt16();
 
             int codePage = reader.ReadInt32();
@@ -113,7 +112,7 @@ namespace 쁳
             this.accentSensitive = reader.ReadBoolean();
 
             this.keyColumnName = reader.ReadString();
-            this.keyType = (쀌)reader.ReadByte();
+            this.keyType = (SystemTypeId)reader.ReadByte();
             this.keyLength = reader.ReadInt16();
 
             this.propertyListId = reader.ReadInt32();
@@ -130,7 +129,7 @@ namespace 쁳
             {
               // Arguments follow the writer's order: group id (already zero-based), occurrence,
               // display term, expansion type, source term.
-              this.TermGroups().AddTerm(reader.ReadInt32(), reader.ReadInt32(), reader.ReadString(), (쀙)reader.ReadInt32(), reader.ReadString());
+              this.TermGroups().AddTerm(reader.ReadInt32(), reader.ReadInt32(), reader.ReadString(), (ExpansionType)reader.ReadInt32(), reader.ReadString());
             }
           }
         }
@@ -140,9 +139,9 @@ namespace 쁳
         throw new Exception("Invalid context data");
       }
 
-      // Columns of type 쀌.쀸 get a fixed extension, so OpenDocument sends them down the filter path
+      // Xml columns get a fixed extension, so OpenDocument sends them down the filter path
       // and casts them to varbinary(MAX).
-      if (this.columnType == 쀌.쀸)
+      if (this.columnType == SystemTypeId.Xml)
       {
         this.fixedExtension = ".xml";
       }
@@ -155,11 +154,11 @@ namespace 쁳
 
       this.documentKey = documentKey;
 
-      삀.쁳();
-      삀.쁨();
+      Server.LoadVersion();
+      Server.LoadRegistrations();
 
       // The connection is reused by every OpenDocument call for the life of the context.
-      this.connection = 삀.br();
+      this.connection = Server.ContextConnection();
 
       this.connection.Open();
     }
@@ -178,16 +177,16 @@ namespace 쁳
     /// </summary>
     public static byte[] BuildContextData(string tableName, string columnName, string queryString, int languageId)
     {
-      삀.쁳();
+      Server.LoadVersion();
 
       // These flags decide whether the file-table and property-list variables and columns appear
       // in the SQL, so the ordinals read below depend on them.
-      bool hasFileTables = 삀.쀍();
-      bool hasPropertyLists = 삀.쁱();
+      bool hasFileTables = Server.HasFileTables();
+      bool hasPropertyLists = Server.HasPropertyLists();
 
       using (MemoryStream output = new())
       {
-        using (SqlConnection connection = 삀.br())
+        using (SqlConnection connection = Server.ContextConnection())
         {
           using (SqlCommand command = connection.CreateCommand())
           {
@@ -393,49 +392,49 @@ namespace 쁳
         // runs.
         switch (this.keyType)
         {
-          case 쀌.쁉:
+          case SystemTypeId.Int:
             keyDbType = SqlDbType.Int;
             break;
-          case 쀌.쁩:
+          case SystemTypeId.BigInt:
             keyDbType = SqlDbType.BigInt;
             break;
-          case 쀌.삀:
+          case SystemTypeId.UniqueIdentifier:
             keyDbType = SqlDbType.UniqueIdentifier;
             break;
-          case 쀌.쀥:
+          case SystemTypeId.Char:
             keyDbType = SqlDbType.Char;
             break;
-          case 쀌.쁥:
+          case SystemTypeId.NChar:
             keyDbType = SqlDbType.NChar;
             break;
-          case 쀌.쁪:
+          case SystemTypeId.NVarChar:
             keyDbType = SqlDbType.NVarChar;
             break;
-          case 쀌.쀚:
+          case SystemTypeId.VarChar:
             keyDbType = SqlDbType.VarChar;
             break;
-          case 쀌.쁫:
+          case SystemTypeId.Binary:
             keyDbType = SqlDbType.Binary;
             break;
-          case 쀌.쀆:
+          case SystemTypeId.VarBinary:
             keyDbType = SqlDbType.VarBinary;
             break;
-          case 쀌.쁃:
+          case SystemTypeId.SmallInt:
             keyDbType = SqlDbType.SmallInt;
             break;
-          case 쀌.쀝:
+          case SystemTypeId.TinyInt:
             keyDbType = SqlDbType.TinyInt;
             break;
-          case 쀌.쁞:
+          case SystemTypeId.Decimal:
             keyDbType = SqlDbType.Decimal;
             break;
-          case 쀌.쀩:
+          case SystemTypeId.Numeric:
             keyDbType = SqlDbType.Decimal;
             break;
-          case 쀌.쀷:
+          case SystemTypeId.Timestamp:
             keyDbType = SqlDbType.VarBinary;
             break;
-          case 쀌.쁾:
+          case SystemTypeId.SqlVariant:
             keyDbType = SqlDbType.Variant;
             break;
           default:
@@ -460,7 +459,7 @@ namespace 쁳
           sql.Append("[" + this.typeColumnName + "],");
         }
 
-        if (this.columnType == 쀌.쀸)
+        if (this.columnType == SystemTypeId.Xml)
         {
           sql.Append("CAST([" + this.ColumnName() + "] AS varbinary(MAX))");
         }
@@ -500,15 +499,15 @@ namespace 쁳
             // disposed at once.
             switch (this.columnType)
             {
-              case 쀌.쁳:
-              case 쀌.쁨:
-              case 쀌.쁀:
-              case 쀌.쀚 when this.columnLength == -1:
-              case 쀌.쁪 when this.columnLength == -1:
-                쁐 stream = new(reader, 0);
+              case SystemTypeId.NText:
+              case SystemTypeId.Text:
+              case SystemTypeId.Image:
+              case SystemTypeId.VarChar when this.columnLength == -1:
+              case SystemTypeId.NVarChar when this.columnLength == -1:
+                ColumnStream stream = new(reader, 0);
                 // Types named in this condition use the column's code page, or Encoding.Default
                 // when there is none; the rest are read as UTF-16.
-                result = new StreamReader(stream, this.columnType == 쀌.쁨 || this.columnType == 쀌.쀚 || this.columnType == 쀌.쀥 ? (this.encoding ?? Encoding.Default) : Encoding.Unicode);
+                result = new StreamReader(stream, this.columnType == SystemTypeId.Text || this.columnType == SystemTypeId.VarChar || this.columnType == SystemTypeId.Char ? (this.encoding ?? Encoding.Default) : Encoding.Unicode);
                 break;
               default:
                 string text = reader.GetString(0);
@@ -528,7 +527,7 @@ namespace 쁳
             // becomes "docx".
             string extension = reader.GetString(0).TrimStart('.').TrimEnd();
 
-            if (!삀.쁳(extension, out ComClassInfo filterInfo))
+            if (!Server.TryGetFilter(extension, out ComClassInfo filterInfo))
             {
               throw new Exception(string.Format("No IFilter found for \"{0}\"", extension));
             }
@@ -541,21 +540,21 @@ namespace 쁳
               return null;
             }
 
-            쁇 filter = new(filterInfo.LibraryPath(), filterInfo.ClassId(), filterFlag);
+            FilterReader filter = new(filterInfo.LibraryPath(), filterInfo.ClassId(), filterFlag);
             try
             {
               // The document reaches the filter as a stream, so a filter that lacks that interface
               // cannot be used.
-              if (!filter.삀())
+              if (!filter.SupportsPersistStream())
               {
                 throw new Exception("IFilter (" + extension + ") doesn't support IPersistStream");
               }
 
-              쀲 persistStream = new(reader, 1);
+              ColumnIStream persistStream = new(reader, 1);
               try
               {
                 // If loading fails, the stream is disposed here and the filter in the outer catch.
-                filter.쁳(persistStream);
+                filter.Load(persistStream);
               }
               catch
               {
@@ -566,9 +565,9 @@ namespace 쁳
               // A nonzero reported language replaces languageId; a WordBreaker built afterwards
               // uses it, while term comparers keep the culture chosen in the constructor.
               filter.Peek();
-              if (filter.쁱() != 0)
+              if (filter.Locale() != 0)
               {
-                this.SetLanguageId(filter.쁱());
+                this.SetLanguageId(filter.Locale());
               }
             }
             catch
@@ -590,12 +589,12 @@ namespace 쁳
     }
 
     /// <summary>
-    /// Returns null when 삀.쁳 finds nothing for propertyListId, which is -1 when the server has no
-    /// property lists or the index has none.
+    /// Returns null when Server.TryGetPropertyList finds nothing for propertyListId, which is -1
+    /// when the server has no property lists or the index has none.
     /// </summary>
-    public 쁱 PropertyList()
+    public SearchPropertyList PropertyList()
     {
-      if (!삀.쁳(this.propertyListId, out 쁱 propertyList))
+      if (!Server.TryGetPropertyList(this.propertyListId, out SearchPropertyList propertyList))
       {
         return null;
       }
@@ -733,7 +732,7 @@ namespace 쁳
     /// group; groups[id] is that group only if every earlier id came first. The occurrence is made
     /// zero-based here.
     /// </summary>
-    public void AddTerm(int groupId, int occurrence, string displayTerm, 쀙 expansionType, string sourceTerm)
+    public void AddTerm(int groupId, int occurrence, string displayTerm, ExpansionType expansionType, string sourceTerm)
     {
       TermGroup group;
 
@@ -828,7 +827,7 @@ namespace 쁳
     /// Follows the same append rule as group ids; several terms at one index become alternatives
     /// for that word.
     /// </summary>
-    public void AddTerm(int occurrenceIndex, string displayTerm, 쀙 expansionType, string sourceTerm)
+    public void AddTerm(int occurrenceIndex, string displayTerm, ExpansionType expansionType, string sourceTerm)
     {
       TermOccurrence occurrence;
 
@@ -941,7 +940,7 @@ namespace 쁳
     private readonly bool isPrefix;
     private readonly CompareOptions compareOptions = CompareOptions.IgnoreCase;
 
-    public TermComparer(HighlightContext context, string displayTerm, 쀙 expansionType, string sourceTerm)
+    public TermComparer(HighlightContext context, string displayTerm, ExpansionType expansionType, string sourceTerm)
     {
       int lcid = context.LanguageId();
 
@@ -956,15 +955,15 @@ namespace 쁳
       }
 
       // Accents are ignored when the catalog is accent-insensitive or when the term came from an
-      // expansion, meaning expansionType is not zero.
-      if (!context.AccentSensitive() || expansionType != 0)
+      // expansion.
+      if (!context.AccentSensitive() || expansionType != ExpansionType.None)
       {
         this.compareOptions |= CompareOptions.IgnoreNonSpace;
       }
 
       // An unexpanded single word whose display form has the source's length uses the source text;
       // otherwise the parser's display term is used.
-      this.term = expansionType == 0 && displayTerm.Length == sourceTerm.Length && sourceTerm.IndexOf(' ') == -1 ? sourceTerm : displayTerm;
+      this.term = expansionType == ExpansionType.None && displayTerm.Length == sourceTerm.Length && sourceTerm.IndexOf(' ') == -1 ? sourceTerm : displayTerm;
       // A star anywhere in the source term turns this into a prefix comparison.
       this.isPrefix = !(sourceTerm.IndexOf('*') == -1);
     }
@@ -988,7 +987,7 @@ namespace 쁳
     private readonly HighlightContext context = context;
     private readonly List<TermComparer> comparers = new(1);
 
-    public void AddTerm(string displayTerm, 쀙 expansionType, string sourceTerm)
+    public void AddTerm(string displayTerm, ExpansionType expansionType, string sourceTerm)
       => this.comparers.Add(new(this.context, displayTerm, expansionType, sourceTerm));
 
     public bool Matches(string word)
@@ -1028,27 +1027,27 @@ namespace 쁳
   /// <summary>
   /// Wraps a word-breaker COM object found for the context's language and forwards each call to it.
   /// </summary>
-  internal class WordBreaker : 쁌, IDisposable
+  internal class WordBreaker : IWordBreaker, IDisposable
   {
-    private 쁌 wordBreaker;
+    private IWordBreaker wordBreaker;
 
     public WordBreaker(HighlightContext context)
     {
       // The language is read here, so it reflects any language a filter reported in OpenDocument
       // before construction.
-      if (!삀.쁳(context.LanguageId(), out ComClassInfo info))
+      if (!Server.TryGetWordBreaker(context.LanguageId(), out ComClassInfo info))
       {
         throw new Exception(string.Format("No word-breaker for LCID {0}", context.LanguageId()));
       }
 
-      쀥 factory = 쀑.쁳(info.LibraryPath(), info.ClassId()) ?? throw new Exception("GetClassFactory returned null");
+      IClassFactory factory = ComLoader.GetClassFactory(info.LibraryPath(), info.ClassId()) ?? throw new Exception("GetClassFactory returned null");
 
-      if (factory.쁳(null, 쀱.cq, out object instance) != 0)
+      if (factory.CreateInstance(null, typeof(IWordBreaker).GUID, out object instance) != 0)
       {
         throw new Exception("Failed to create word-breaker instance");
       }
 
-      this.wordBreaker = instance as 쁌 ?? throw new Exception("Failed to load word-breaker");
+      this.wordBreaker = instance as IWordBreaker ?? throw new Exception("Failed to load word-breaker");
 
       // Initialized for documents rather than queries, with a maximum token size of 50.
       if (this.wordBreaker.Init(false, 50, out bool _) != 0)
@@ -1057,10 +1056,10 @@ namespace 쁳
       }
     }
 
-    public 쁀 Init(bool query, uint maxTokenSize, out bool license) => this.wordBreaker.Init(query, maxTokenSize, out license);
-    public 쁀 BreakText(ref 쀉 textSource, 쁣 wordSink, 쁪 phraseSink) => this.wordBreaker.BreakText(ref textSource, wordSink, phraseSink);
-    public 쁀 ComposePhrase(string noun, uint nounLength, string modifier, uint modifierLength, uint attribute, out nint phrase, ref uint phraseLength) => this.wordBreaker.ComposePhrase(noun, nounLength, modifier, modifierLength, attribute, out phrase, ref phraseLength);
-    public 쁀 GetLicenseToUse(out string license) => this.wordBreaker.GetLicenseToUse(out license);
+    public PutWordResult Init(bool query, uint maxTokenSize, out bool license) => this.wordBreaker.Init(query, maxTokenSize, out license);
+    public PutWordResult BreakText(ref CWordBuffer textSource, IWordSink wordSink, IPhraseSink phraseSink) => this.wordBreaker.BreakText(ref textSource, wordSink, phraseSink);
+    public PutWordResult ComposePhrase(string noun, uint nounLength, string modifier, uint modifierLength, uint attribute, out nint phrase, ref uint phraseLength) => this.wordBreaker.ComposePhrase(noun, nounLength, modifier, modifierLength, attribute, out phrase, ref phraseLength);
+    public PutWordResult GetLicenseToUse(out string license) => this.wordBreaker.GetLicenseToUse(out license);
 
     /// <summary>
     /// Releases the COM object once; later calls do nothing because the field is cleared.

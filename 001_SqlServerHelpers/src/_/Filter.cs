@@ -14,7 +14,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Text;
 
-namespace 쁳
+namespace SqlServerHelpers
 {
   [StructLayout(LayoutKind.Sequential)]
   internal struct PROPSPEC
@@ -73,7 +73,7 @@ namespace 쁳
     void Load([MarshalAs(UnmanagedType.Interface)] IStream stream);
   }
 
-  internal class 쁇 : TextReader
+  internal class FilterReader : TextReader
   {
     private const int IFILTER_INIT_TEXT = 0x1 | 0x2 | 0x4 | 0x8; // canon paragraphs, hard line breaks, canon hyphens, canon spaces
     private const int IFILTER_INIT_PROPERTIES = 0x10 | 0x20; // apply index and other attributes
@@ -102,7 +102,7 @@ namespace 쁳
     private readonly bool filterFlag;
     private readonly char[] buffer = new char[4096];
     private IFilter filter;
-    private 쀲 stream;
+    private ColumnIStream stream;
     private int bufferPosition;
     private int bufferLength;
     private bool inTextChunk;
@@ -118,13 +118,13 @@ namespace 쁳
     /// <summary>
     /// filterFlag asks the filter for property value chunks as well as the text.
     /// </summary>
-    public 쁇(string libraryPath, Guid classId, bool filterFlag)
+    public FilterReader(string libraryPath, Guid classId, bool filterFlag)
     {
       this.filterFlag = filterFlag;
 
-      쀥 factory = 쀑.쁳(libraryPath, classId) ?? throw new Exception("GetClassFactory returned null");
+      IClassFactory factory = ComLoader.GetClassFactory(libraryPath, classId) ?? throw new Exception("GetClassFactory returned null");
 
-      if (factory.쁳(null, typeof(IFilter).GUID, out object instance) != 0 || instance is not IFilter created)
+      if (factory.CreateInstance(null, typeof(IFilter).GUID, out object instance) != 0 || instance is not IFilter created)
       {
         throw new Exception("Failed to create IFilter instance");
       }
@@ -132,9 +132,9 @@ namespace 쁳
       this.filter = created;
     }
 
-    public bool 삀() => this.filter is IPersistStream;
+    public bool SupportsPersistStream() => this.filter is IPersistStream;
 
-    public void 쁳(쀲 stream)
+    public void Load(ColumnIStream stream)
     {
       ((IPersistStream)this.filter).Load(stream);
       this.stream = stream;
@@ -149,7 +149,7 @@ namespace 쁳
     /// <summary>
     /// The locale of the current text chunk.
     /// </summary>
-    public int 쁱() => this.locale;
+    public int Locale() => this.locale;
 
     public override int Peek() => this.Fill() ? this.buffer[this.bufferPosition] : -1;
 

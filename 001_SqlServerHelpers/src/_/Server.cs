@@ -9,38 +9,38 @@ using System.Data.SqlClient;
 using System.Globalization;
 using Microsoft.Win32;
 
-namespace 쁳
+namespace SqlServerHelpers
 {
   /// <summary>
   /// SQL Server system_type_id values.
   /// </summary>
-  internal enum 쀌 : byte
+  internal enum SystemTypeId : byte
   {
-    쁀 = 34, // image
-    쁨 = 35, // text
-    삀 = 36, // uniqueidentifier
-    쀝 = 48, // tinyint
-    쁃 = 52, // smallint
-    쁉 = 56, // int
-    쁾 = 98, // sql_variant
-    쁳 = 99, // ntext
-    쁞 = 106, // decimal
-    쀩 = 108, // numeric
-    쁩 = 127, // bigint
-    쀆 = 165, // varbinary
-    쀚 = 167, // varchar
-    쁫 = 173, // binary
-    쀥 = 175, // char
-    쀷 = 189, // timestamp
-    쁪 = 231, // nvarchar
-    쁥 = 239, // nchar
-    쀸 = 241 // xml
+    Image = 34,
+    Text = 35,
+    UniqueIdentifier = 36,
+    TinyInt = 48,
+    SmallInt = 52,
+    Int = 56,
+    SqlVariant = 98,
+    NText = 99,
+    Decimal = 106,
+    Numeric = 108,
+    BigInt = 127,
+    VarBinary = 165,
+    VarChar = 167,
+    Binary = 173,
+    Char = 175,
+    Timestamp = 189,
+    NVarChar = 231,
+    NChar = 239,
+    Xml = 241
   }
 
   /// <summary>
   /// expansion_type of sys.dm_fts_parser.
   /// </summary>
-  internal enum 쀙
+  internal enum ExpansionType
   {
     None = 0,
     Inflectional = 2,
@@ -50,7 +50,7 @@ namespace 쁳
   /// <summary>
   /// A search property list: the name of each registered property by property set and id.
   /// </summary>
-  internal class 쁱
+  internal class SearchPropertyList
   {
     private readonly Dictionary<(Guid, int), string> names = new();
 
@@ -59,20 +59,20 @@ namespace 쁳
     public string Name(Guid propertySet, int propertyId) => this.names.TryGetValue((propertySet, propertyId), out string name) ? name : null;
   }
 
-  internal static class 삀
+  internal static class Server
   {
     private static readonly object sync = new();
     private static int majorVersion = -1;
     private static Dictionary<string, ComClassInfo> filters;
     private static Dictionary<int, ComClassInfo> wordBreakers;
-    private static Dictionary<int, 쁱> propertyLists;
+    private static Dictionary<int, SearchPropertyList> propertyLists;
 
-    public static SqlConnection br() => new("context connection=true");
+    public static SqlConnection ContextConnection() => new("context connection=true");
 
     /// <summary>
     /// Loads the server's major version once.
     /// </summary>
-    public static void 쁳()
+    public static void LoadVersion()
     {
       lock (sync)
       {
@@ -81,7 +81,7 @@ namespace 쁳
           return;
         }
 
-        using (SqlConnection connection = br())
+        using (SqlConnection connection = ContextConnection())
         using (SqlCommand command = new("SELECT CAST(SERVERPROPERTY('ProductVersion') AS nvarchar(128))", connection))
         {
           connection.Open();
@@ -93,19 +93,19 @@ namespace 쁳
     /// <summary>
     /// FileTables came with SQL Server 2012 (version 11).
     /// </summary>
-    public static bool 쀍() => majorVersion >= 11;
+    public static bool HasFileTables() => majorVersion >= 11;
 
     /// <summary>
     /// Search property lists came with SQL Server 2012 (version 11).
     /// </summary>
-    public static bool 쁱() => majorVersion >= 11;
+    public static bool HasPropertyLists() => majorVersion >= 11;
 
     /// <summary>
     /// Loads once the filters of sys.fulltext_document_types, the word breakers registered under
     /// the instance's MSSearch registry key and, where the server has them, the search property
     /// lists, so that no second context connection is needed while a HighlightContext holds one.
     /// </summary>
-    public static void 쁨()
+    public static void LoadRegistrations()
     {
       lock (sync)
       {
@@ -115,11 +115,11 @@ namespace 쁳
         }
 
         List<(string Extension, Guid ClassId, string Path)> documentTypes = new();
-        Dictionary<int, 쁱> lists = new();
+        Dictionary<int, SearchPropertyList> lists = new();
         string instanceName;
 
-        using (SqlConnection connection = br())
-        using (SqlCommand command = new("SELECT document_type, class_id, path FROM sys.fulltext_document_types;SELECT CAST(SERVERPROPERTY('InstanceName') AS nvarchar(128))" + (쁱() ? ";SELECT property_list_id, property_set_guid, property_int_id, property_name FROM sys.registered_search_properties" : null), connection))
+        using (SqlConnection connection = ContextConnection())
+        using (SqlCommand command = new("SELECT document_type, class_id, path FROM sys.fulltext_document_types;SELECT CAST(SERVERPROPERTY('InstanceName') AS nvarchar(128))" + (HasPropertyLists() ? ";SELECT property_list_id, property_set_guid, property_int_id, property_name FROM sys.registered_search_properties" : null), connection))
         {
           connection.Open();
           using (SqlDataReader reader = command.ExecuteReader())
@@ -137,7 +137,7 @@ namespace 쁳
             {
               while (reader.Read())
               {
-                if (!lists.TryGetValue(reader.GetInt32(0), out 쁱 list))
+                if (!lists.TryGetValue(reader.GetInt32(0), out SearchPropertyList list))
                 {
                   lists[reader.GetInt32(0)] = list = new();
                 }
@@ -219,16 +219,16 @@ namespace 쁳
     /// <summary>
     /// The IFilter for a file extension given without its leading dot.
     /// </summary>
-    public static bool 쁳(string extension, out ComClassInfo info) => filters.TryGetValue(extension, out info);
+    public static bool TryGetFilter(string extension, out ComClassInfo info) => filters.TryGetValue(extension, out info);
 
     /// <summary>
     /// The word breaker for a language.
     /// </summary>
-    public static bool 쁳(int lcid, out ComClassInfo info) => wordBreakers.TryGetValue(lcid, out info);
+    public static bool TryGetWordBreaker(int lcid, out ComClassInfo info) => wordBreakers.TryGetValue(lcid, out info);
 
     /// <summary>
     /// The registered properties of a search property list; false for -1 or an unknown list.
     /// </summary>
-    public static bool 쁳(int propertyListId, out 쁱 propertyList) => propertyLists.TryGetValue(propertyListId, out propertyList);
+    public static bool TryGetPropertyList(int propertyListId, out SearchPropertyList propertyList) => propertyLists.TryGetValue(propertyListId, out propertyList);
   }
 }

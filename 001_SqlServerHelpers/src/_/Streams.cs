@@ -1,18 +1,18 @@
 /*
- * Streams over one column of a SequentialAccess SqlDataReader: 쁐 reads the column forward as it
- * is asked, 쀲 copies it whole so that an IFilter can seek in it and ask its size.
+ * Streams over one column of a SequentialAccess SqlDataReader: ColumnStream reads the column
+ * forward as it is asked, ColumnIStream copies it whole so that an IFilter can seek in it and ask
+ * its size.
  */
 using System;
 using System.Data.SqlClient;
 using System.IO;
-using SqlServerHelpers;
 
-namespace 쁳
+namespace SqlServerHelpers
 {
   /// <summary>
   /// Forward-only stream over one column; it owns the reader and disposes it.
   /// </summary>
-  internal class 쁐(SqlDataReader reader, int ordinal) : Stream
+  internal class ColumnStream(SqlDataReader reader, int ordinal) : Stream
   {
     private readonly SqlDataReader reader = reader;
     private readonly int ordinal = ordinal;
@@ -55,12 +55,12 @@ namespace 쁳
   /// The IStream handed to IPersistStream.Load: the column's bytes, read whole from the reader,
   /// which is then disposed.
   /// </summary>
-  internal class 쀲(SqlDataReader reader, int ordinal) : CIStream(Copy(reader, ordinal))
+  internal class ColumnIStream(SqlDataReader reader, int ordinal) : CIStream(Copy(reader, ordinal))
   {
     private static Stream Copy(SqlDataReader reader, int ordinal)
     {
       MemoryStream copy = new();
-      using (쁐 column = new(reader, ordinal))
+      using (ColumnStream column = new(reader, ordinal))
       {
         column.CopyTo(copy);
       }
