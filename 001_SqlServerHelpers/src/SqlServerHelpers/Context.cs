@@ -376,9 +376,9 @@ namespace SqlServerHelpers
 
     /// <summary>
     /// Returns a TextReader over the indexed column for documentKey, or null when the stored value
-    /// is NULL; filterFlag only reaches the filter constructor.
+    /// is NULL; readProperties only reaches the filter constructor.
     /// </summary>
-    public TextReader OpenDocument(bool filterFlag)
+    public TextReader OpenDocument(bool readProperties)
     {
       TextReader result;
 
@@ -540,7 +540,7 @@ namespace SqlServerHelpers
               return null;
             }
 
-            FilterReader filter = new(filterInfo.LibraryPath(), filterInfo.ClassId(), filterFlag);
+            FilterReader filter = new(filterInfo.LibraryPath(), filterInfo.ClassId(), readProperties);
             try
             {
               // The document reaches the filter as a stream, so a filter that lacks that interface

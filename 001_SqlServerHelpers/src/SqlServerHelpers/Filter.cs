@@ -99,7 +99,7 @@ namespace SqlServerHelpers
     [DllImport("oleaut32.dll")]
     private static extern int VariantClear(IntPtr variant);
 
-    private readonly bool filterFlag;
+    private readonly bool readProperties;
     private readonly char[] buffer = new char[4096];
     private IFilter filter;
     private ColumnIStream stream;
@@ -116,11 +116,11 @@ namespace SqlServerHelpers
     public readonly List<(Guid PropertySet, int PropertyId, string Value)> Properties = new();
 
     /// <summary>
-    /// filterFlag asks the filter for property value chunks as well as the text.
+    /// readProperties asks the filter for property value chunks as well as the text.
     /// </summary>
-    public FilterReader(string libraryPath, Guid classId, bool filterFlag)
+    public FilterReader(string libraryPath, Guid classId, bool readProperties)
     {
-      this.filterFlag = filterFlag;
+      this.readProperties = readProperties;
 
       IClassFactory factory = ComLoader.GetClassFactory(libraryPath, classId) ?? throw new Exception("GetClassFactory returned null");
 
@@ -139,7 +139,7 @@ namespace SqlServerHelpers
       ((IPersistStream)this.filter).Load(stream);
       this.stream = stream;
 
-      int result = this.filter.Init(IFILTER_INIT_TEXT | (this.filterFlag ? IFILTER_INIT_PROPERTIES : 0), 0, IntPtr.Zero, out int _);
+      int result = this.filter.Init(IFILTER_INIT_TEXT | (this.readProperties ? IFILTER_INIT_PROPERTIES : 0), 0, IntPtr.Zero, out int _);
       if (result != 0)
       {
         Marshal.ThrowExceptionForHR(result);
@@ -243,7 +243,7 @@ namespace SqlServerHelpers
         }
 
         // Initialized for properties, a filter reports some, such as the title, as text chunks.
-        if ((chunk.flags & CHUNK_TEXT) != 0 && this.filterFlag && chunk.attribute.psProperty.ulKind == PRSPEC_PROPID && !(chunk.attribute.guidPropSet == PSGUID_STORAGE && chunk.attribute.psProperty.data.ToInt64() == PID_STG_CONTENTS))
+        if ((chunk.flags & CHUNK_TEXT) != 0 && this.readProperties && chunk.attribute.psProperty.ulKind == PRSPEC_PROPID && !(chunk.attribute.guidPropSet == PSGUID_STORAGE && chunk.attribute.psProperty.data.ToInt64() == PID_STG_CONTENTS))
         {
           this.ReadText(chunk.attribute);
           continue;

@@ -86,7 +86,7 @@ namespace SqlServerHelpers
         /// </summary>
         public string ExtractFragment(string strategyName, int maxFragmentLength, TextReader inputTextReader)
         {
-            _isSpacePrevouslyEliminated = false;
+            _isSpacePreviouslyEliminated = false;
             _inputTextReader = inputTextReader;
             if (inputTextReader.Peek() == -1)
             {
@@ -184,12 +184,12 @@ namespace SqlServerHelpers
             }
 
             // Collapses each run of whitespace, as judged by TextHelper.IsWhiteSpace, into a
-            // single ' ' in place, starting at the consumed point. _isSpacePrevouslyEliminated
+            // single ' ' in place, starting at the consumed point. _isSpacePreviouslyEliminated
             // carries the state across refills, so a run split between two reads still leaves only
             // one space.
             if (_stopWhenSufficientWords && readCharCount > 0)
             {
-                bool eliminatedOneSpace = _isSpacePrevouslyEliminated;
+                bool eliminatedOneSpace = _isSpacePreviouslyEliminated;
                 uint indexEliminatedString = buffer.m_ulWordsReturned;
 
                 for (uint indexInputBuffer = indexEliminatedString; indexInputBuffer < buffer.m_ulLength; indexInputBuffer++)
@@ -213,7 +213,7 @@ namespace SqlServerHelpers
                 // in the buffer.
                 readCharCount -= (int)(buffer.m_ulLength - indexEliminatedString);
                 buffer.m_ulLength = indexEliminatedString;
-                _isSpacePrevouslyEliminated = eliminatedOneSpace;
+                _isSpacePreviouslyEliminated = eliminatedOneSpace;
             }
 
             // A count of zero or less ends parsing; by this point readCharCount already excludes
@@ -236,9 +236,9 @@ namespace SqlServerHelpers
         /// <summary>
         /// Positions are absolute. The text may start in the previous buffer (_strBuffer2) and
         /// continue into the current one; nothing older than the previous buffer can be retrieved.
-        /// With removeMorpheme the result also passes through TextHelper.HtmlEncode.
+        /// With htmlEncode the result also passes through TextHelper.HtmlEncode.
         /// </summary>
-        public string GetStringFromParsedBuffer(int position, int length, bool removeMorpheme)
+        public string GetStringFromParsedBuffer(int position, int length, bool htmlEncode)
         {
             var sb = new StringBuilder(length);
             
@@ -260,10 +260,10 @@ namespace SqlServerHelpers
             {
                 // When the whole range lies in the current buffer, the offset is simply position
                 // minus BufferStartPosition.
-                sb = sb.Append(_strBuffer1, position - BufferStartPosition, length);
+                sb.Append(_strBuffer1, position - BufferStartPosition, length);
             }
 
-            if (removeMorpheme)
+            if (htmlEncode)
             {
                 return TextHelper.HtmlEncode(sb.ToString());
             }
@@ -331,7 +331,7 @@ namespace SqlServerHelpers
             return PutWordResult.PUTWORD_ACTION_CONTINUE;
         }
 
-        private bool _isSpacePrevouslyEliminated;
+        private bool _isSpacePreviouslyEliminated;
         private TextReader _inputTextReader;
         /// <summary>
         /// _strBuffer1 is always the array the word breaker reads; after a swap, _strBuffer2 holds
