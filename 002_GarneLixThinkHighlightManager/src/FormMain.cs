@@ -59,7 +59,7 @@ private void sqlConnection_StateChange(object sender, StateChangeEventArgs e)
 	}
 	else
 	{
-		status = string.Format("Disconnected");
+		status = "Disconnected";
 		buttonText = "Connect";
 	}
 
@@ -193,7 +193,7 @@ private void toolStripComboBoxDatabases_SelectedIndexChanged(object sender, Even
 		using (SqlCommand cmd = _cn.CreateCommand())
 		{
 			ConsoleWriteLine("Changing context to [" + databaseName + "]");
-			cmd.Parameters.Add("@assemblyName", SqlDbType.NVarChar).Value = "ThinkHighlight";
+			cmd.Parameters.Add("@assemblyName", SqlDbType.NVarChar).Value = Core.SQL_ASSEMBLY_NAME;
 			cmd.CommandTimeout = SQL_COMMAND_TIMEOUT;
 			// The USE switches the connection's current database for every later command on this
 			// connection, not only for this query.
@@ -662,8 +662,8 @@ private void toolStripMenuCheckUpdates_Click(object sender, EventArgs e)
 
 private void toolStripMenuAbout_Click(object sender, EventArgs e)
 {
-	MessageBox.Show(string.Format("{0}\nVersion {1}", "ThinkHighlight for SQL Server", ProductVersion), 			
-		string.Format("About {0}", "ThinkHighlight for SQL Server"), MessageBoxButtons.OK, MessageBoxIcon.Information);
+	MessageBox.Show(string.Format("{0}\nVersion {1}", Core.PRODUCT_NAME, ProductVersion), 			
+		string.Format("About {0}", Core.PRODUCT_NAME), MessageBoxButtons.OK, MessageBoxIcon.Information);
 }
 
 private void StartBatch()
