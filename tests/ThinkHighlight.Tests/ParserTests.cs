@@ -26,7 +26,7 @@ namespace ThinkHighlight.Tests
             fields.GetField("languageId", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(context, 1033);
             fields.GetField("termGroups", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(context, new TermGroupSet(context));
             foreach (var term in terms)
-                context.TermGroups().AddTerm(term.Group, term.Occurrence, term.Term.TrimEnd('*'), 0, term.Term);
+                context.TermGroups().AddTerm(term.Group, term.Occurrence, term.Term.TrimEnd('*'), ExpansionType.None, term.Term);
             return context;
         }
 
