@@ -1127,7 +1127,7 @@ namespace SqlServerHelpers
       return true;
     }
 
-    public bool CheckBreak(WordBreakType item) => true;
+    public bool CheckBreak(WordBreakType breakType) => true;
     /// <summary>
     /// end is inclusive: with lastOffset 20 and end 29, ten characters are appended.
     /// </summary>
